@@ -24,6 +24,13 @@ sealed class EndSessionNote:Form{
     /// Uppercase hex of SHA-256 over the UTF-8 bytes, so always 64 characters.
     /// </summary>
     internal static string Digest(string text)=>Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(text)));
+    /// <summary>
+    /// Receipts for notes this host has shown, as the sender's id and the Digest of the whole
+    /// prefixed chat text that the sender waits for. They are sent on the next clipboard tick.
+    /// </summary>
+    static readonly List<(string id,string text)> pending=[];
+    internal static void Confirm(string id,string text){lock(pending)pending.Add((id,Digest(text)));}
+    internal static (string id,string text)[] ClaimPending(){lock(pending){var claimed=pending.ToArray();pending.Clear();return claimed;}}
     internal EndSessionNote(string sender,string note){
         Text="Heh Süper · Destek personelinden not";Icon=Brand.CreateIcon();StartPosition=FormStartPosition.CenterScreen;
         ClientSize=new(440,220);MinimumSize=new(360,180);TopMost=true;MaximizeBox=false;Font=new("Segoe UI",10);

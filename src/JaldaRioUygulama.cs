@@ -80,7 +80,7 @@ public sealed class LatestFrameSender : IDisposable
             }
             try
             {
-                await peer.Send(frame, stopped.Token);
+                await peer.Send(frame, WebSocketMessageType.Binary, stopped.Token);
                 // A timeout throws here; unless stopping, it is rethrown, ending the loop and
                 // faulting Completion.
                 await wait.Task.WaitAsync(ackTimeout, stopped.Token);

@@ -322,8 +322,8 @@ static class LayoutCheck
                     throw new IOException("Lossless screen profile changed original pixels.");
             // Profile must leave the Target size unchanged at 3840 by 2160 under sharp and at 1920
             // by 1080 under balanced.
-            if (ScreenEncoder.Profile(new Size(3840, 2160), "sharp").Target != new Size(3840, 2160) ||
-                ScreenEncoder.Profile(new Size(1920, 1080), "balanced").Target != new Size(1920, 1080))
+            if (ScreenEncoder.Profile(new Size(3840, 2160), "sharp").size != new Size(3840, 2160) ||
+                ScreenEncoder.Profile(new Size(1920, 1080), "balanced").size != new Size(1920, 1080))
                 throw new IOException("Native FHD/4K resolution was reduced.");
             // Only the fast capture of the primary screen is timed. Its duration and byte count go
             // into performance.txt, and its decoded width must stay at or below 1024.
@@ -685,7 +685,7 @@ static class LayoutCheck
         using var host = new Form { ClientSize = new Size(500, 420) };
         using var chat = new ChatDock((id, text) => { recipient = id; message = text; return Task.CompletedTask; },
             (id, paths) => { recipient = id; sentFiles = paths; return Task.CompletedTask; });
-        corner = new CornerChatWindow(host, chat);
+        corner = new CornerChatWindow(host, chat, false);
         try
         {
             chat.SetPeers([("one", "Personel 1"), ("two", "Personel 2")]);

@@ -47,7 +47,7 @@ sealed class MemberRegistrationForm:Form
       try
       {
         // busy must be cleared before Close, or the FormClosing handler would cancel the close.
-        await candidate.Register(user.Text,password.Text,confirmation.Text,fullName.Text,email.Text,phone.Text,company.Text);Session=candidate;busy=false;DialogResult=DialogResult.OK;Close();
+        if(password.Text!=confirmation.Text)throw new InvalidDataException("Parola tekrarı eşleşmiyor.");await candidate.Register(new(fullName.Text,email.Text,phone.Text,company.Text,user.Text,password.Text));Session=candidate;busy=false;DialogResult=DialogResult.OK;Close();
       }
       catch(Exception e)
       {

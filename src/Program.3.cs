@@ -90,7 +90,7 @@ internal static class Program
 	internal static void OpenRenewal(Form owner)
 	{
 		if (!Authenticated || staff == null) return;
-		using var renewal = new LicenseRenewalForm(staff, canManageCompanies: false);
+		using var renewal = new LicenseRenewalForm(staff, layoutCheck: false);
 		renewal.ShowDialog(owner);
 	}
 	internal static void OpenReport(ServiceReport report)
@@ -218,7 +218,7 @@ internal static class Program
 		}
 		if (args.Contains("--check-chat-layout"))
 		{
-			LayoutCheck.Run(checkChatLayout: true);
+			LayoutCheck.Run(chatOnly: true);
 			return;
 		}
 		if (args.Contains("--check-connection"))

@@ -358,9 +358,9 @@ sealed class CornerChatWindow : Form
         // re-resolves the remembered screen to read its current working area.
         var good=(screen==null ? Screen.FromPoint(Cursor.Position) : Screen.FromRectangle(screen.Bounds)).WorkingArea;
         var logical=chat.Expanded ? new Size(360,350) : new Size(110,34);
-        int margin=LogicalToDeviceUnits(12);
-        int width=Math.Min(LogicalToDeviceUnits(logical.Width),Math.Max(1,good.Width-margin*2));
-        int height=Math.Min(LogicalToDeviceUnits(logical.Height),Math.Max(1,good.Height-margin*2));
+        int margin=this.LogicalToDeviceUnits(12);
+        int width=Math.Min(this.LogicalToDeviceUnits(logical.Width),Math.Max(1,good.Width-margin*2));
+        int height=Math.Min(this.LogicalToDeviceUnits(logical.Height),Math.Max(1,good.Height-margin*2));
         // Anchored bottom-right with a margin, clamped into the working area; at scale 1.5 on a
         // 1920x1040 area, expanded gives 540x525 at x=1920-18-540=1362, y=1040-18-525=497.
         Bounds=new Rectangle(Math.Max(good.Left,good.Right-margin-width),Math.Max(good.Top,good.Bottom-margin-height),width,height);

@@ -19,7 +19,7 @@ namespace JaldaRio {
         string? To = null, string? TransferId = null, long Size = 0, long Offset = 0, string? Data = null, string? Hash = null,
         string? Token = null, bool Unattended = false, long? UptimeSeconds = null, RemoteFileEntry[]? Entries = null,
         string? DeviceKey = null, string? FreeDeviceId = null, string? FreeDeviceToken = null, string? FreeDevicePassword = null, string? LocalIp = null,
-        string? ClientVersion = null, string? UpdateStatus = null);
+        string? ClientVersion = null, string? UpdateStatus = null, int Index = 0, string? Quality = null, int Button = 0);
 
     public sealed record RemoteFileEntry(string Name, string Path, bool Directory, long Size = 0);
 
@@ -79,7 +79,7 @@ namespace JaldaRio {
             }
         }
 
-        public async Task<(byte[] Data, WebSocketMessageType Type)?> Read(CancellationToken ct = default) {
+        public async Task<(byte[] Payload, WebSocketMessageType Kind)?> Read(CancellationToken ct = default) {
             using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(ct, closed.Token);
             using var stream = new MemoryStream();
             var buffer = new byte[64 * 1024];

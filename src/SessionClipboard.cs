@@ -12,6 +12,16 @@ internal static class SessionClipboard {
     internal const int MaximumTextLength = 7000;
 
     [DllImport("user32.dll", SetLastError = false)] internal static extern uint GetClipboardSequenceNumber();
+    /// <summary>
+    /// True once for each change of the sequence number since the value held in last, which it
+    /// then updates.
+    /// </summary>
+    internal static bool SequenceChanged(ref uint last) {
+        var current = GetClipboardSequenceNumber();
+        if (current == last) return false;
+        last = current;
+        return true;
+    }
     internal static string? ReadText() {
         var data = Clipboard.GetDataObject();
         return data is null || data.GetDataPresent("ExcludeClipboardContentFromMonitorProcessing", false) ? null : data.GetData(DataFormats.UnicodeText) as string;

@@ -74,7 +74,7 @@ internal sealed class StaffApiClient : IDisposable
         };
     }
 
-    public async Task Login(StaffCredentials credentials, bool setup)
+    public async Task Login(StaffCredentials credentials, bool setup = false)
     {
         var login = await Request<StaffLogin>(HttpMethod.Post, setup ? "setup" : "login", credentials);
         SetSession(login);
@@ -159,7 +159,7 @@ internal sealed class StaffApiClient : IDisposable
             // code attached, so callers can tell a rejected token apart from a server that could
             // not be reached.
             if (restoringSession && response.StatusCode != System.Net.HttpStatusCode.Unauthorized)
-                throw new HttpRequestException("Kayıtlı oturum şu anda doğrulanamadı.", null, response.StatusCode);
+                throw new HttpRequestException("Kayıtlı oturum şu anda doğrulanamadı.", null);
             string message = response.StatusCode == System.Net.HttpStatusCode.Unauthorized
                 ? "Kullanıcı adı/parola doğrulanamadı veya oturum süresi doldu."
                 : "İşlem tamamlanamadı. Sunucu bağlantısını kontrol edin.";
