@@ -4,6 +4,8 @@
  * from 0 to 1), so the viewer's zoomed picture and the host's own screen draw the same mark.
  */
 using System.Drawing.Drawing2D;
+using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 
 namespace JaldaRio;
@@ -34,5 +36,37 @@ internal static class AnnotationOverlay
             using var dot = new SolidBrush(Color.Red);
             graphics.FillEllipse(dot, end.X - 5, end.Y - 5, 10, 10);
         }
+    }
+
+    /// <summary>
+    /// The pixels the mark covers on a window of this size, one rectangle per run of a row. Mono's
+    /// X11 windows ignore TransparencyKey, so there the host's overlay is cut to this shape, which
+    /// also lets clicks through everywhere else.
+    /// </summary>
+    internal static Region Shape(Size size, JsonElement annotation)
+    {
+        using var bitmap = new Bitmap(Math.Max(1, size.Width), Math.Max(1, size.Height), PixelFormat.Format32bppArgb);
+        using (var graphics = Graphics.FromImage(bitmap)) Draw(graphics, new(Point.Empty, bitmap.Size), annotation);
+        using var path = new GraphicsPath();
+        var data = bitmap.LockBits(new(Point.Empty, bitmap.Size), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+        try
+        {
+            var row = new int[bitmap.Width];
+            // Half-covered edge pixels count, fainter ones would only show the window's backdrop.
+            bool Covered(int x) => (uint)row[x] >> 24 >= 128;
+            for (var y = 0; y < bitmap.Height; y++)
+            {
+                Marshal.Copy(data.Scan0 + y * data.Stride, row, 0, row.Length);
+                for (var x = 0; x < row.Length; x++)
+                {
+                    if (!Covered(x)) continue;
+                    var start = x;
+                    while (x < row.Length && Covered(x)) x++;
+                    path.AddRectangle(new(start, y, x - start, 1));
+                }
+            }
+        }
+        finally { bitmap.UnlockBits(data); }
+        return new Region(path);
     }
 }

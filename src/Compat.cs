@@ -484,4 +484,50 @@ namespace JaldaRio
             inner.Dispose();
         }
     }
+
+    /// <summary>
+    /// Mono's X11 driver destroys only windows that belong to controls: DestroyHandle on any other
+    /// NativeWindow throws InvalidCastException before the window is touched. Off Windows this
+    /// object therefore lets go of the handle first and the driver then destroys the window; on
+    /// Windows it is the framework's own DestroyHandle.
+    /// </summary>
+    internal class NativeWindow : System.Windows.Forms.NativeWindow
+    {
+        public new void DestroyHandle()
+        {
+            var handle = Handle;
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT || handle == IntPtr.Zero) { base.DestroyHandle(); return; }
+            ReleaseHandle();
+            typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI")!
+                .GetMethod("DestroyWindow", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [handle]);
+        }
+    }
+
+    /// <summary>
+    /// Windows draws tool strips in its menu font, 9 pt by default; Mono's system fonts are fixed
+    /// at 11 pt, which makes a row of tools a fifth wider than on Windows and pushes its last
+    /// tools into the overflow menu. Off Windows a tool strip therefore starts at the Windows size.
+    /// </summary>
+    internal class ToolStrip : System.Windows.Forms.ToolStrip
+    {
+        public ToolStrip() { if (Environment.OSVersion.Platform != PlatformID.Win32NT) Font = new Font(Font.FontFamily, 9f); }
+    }
+
+    /// <summary>
+    /// Windows copies what is put on the clipboard into its own store at once, so a caller may
+    /// dispose an image right after SetImage. Mono keeps the object itself and converts it only when
+    /// a program asks for it, so off Windows SetImage hands it a copy of its own. The other calls are
+    /// the framework's.
+    /// </summary>
+    internal static class Clipboard
+    {
+        public static void SetImage(Image image) => System.Windows.Forms.Clipboard.SetImage(Environment.OSVersion.Platform == PlatformID.Win32NT ? image : new Bitmap(image));
+        public static Image GetImage() => System.Windows.Forms.Clipboard.GetImage();
+        public static IDataObject GetDataObject() => System.Windows.Forms.Clipboard.GetDataObject();
+        public static void SetDataObject(object data, bool copy) => System.Windows.Forms.Clipboard.SetDataObject(data, copy);
+        public static bool ContainsText() => System.Windows.Forms.Clipboard.ContainsText();
+        public static string GetText() => System.Windows.Forms.Clipboard.GetText();
+        public static void SetText(string text) => System.Windows.Forms.Clipboard.SetText(text);
+        public static void Clear() => System.Windows.Forms.Clipboard.Clear();
+    }
 }

@@ -15,7 +15,7 @@ internal static class DesktopShortcut
         Type? type;
         // Mono has no COM activation by ProgID and throws here; without the shell there is no
         // desktop to link into, so the start goes on without a shortcut.
-        try { type = Type.GetTypeFromProgID("WScript.Shell"); } catch (NotImplementedException) { return; }
+        try { type = Type.GetTypeFromProgID("WScript.Shell"); } catch (SystemException) { return; }
         if (type is null) return;
         dynamic shell = Activator.CreateInstance(type)!;
         try

@@ -23,7 +23,10 @@ public sealed record DeviceSettings(string Id, string Password, string Token, st
     private static string FileFor(string server) =>
         Path.Combine(Devices, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(server.Trim().TrimEnd('/').ToLowerInvariant())))[..32] + ".dat");
     // Startup relaunches the program as the tray agent, the same switch the service agent path uses.
-    private static string StartupCommand => $"\"{Application.ExecutablePath}\" --agent";
+    // This run's --server= switch goes along, as with elevation, so the agent comes back on the
+    // server whose identity it hosts.
+    private static string StartupCommand => $"\"{Application.ExecutablePath}\" --agent" +
+        (Environment.GetCommandLineArgs().FirstOrDefault(a => a.StartsWith("--server=", StringComparison.Ordinal)) is { } server ? " " + server : "");
 
     internal void Save()
     {

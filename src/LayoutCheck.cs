@@ -189,7 +189,7 @@ static class LayoutCheck
             using (var login = new StaffLoginForm("ws://localhost:4876/ws"))
             {
                 Render(login, "login.png");
-                if (Descendants(login).OfType<CheckBox>().Any()) throw new Exception("Unexpected setup checkbox.");
+                if (Descendants(login).OfType<CheckBox>().Any(box => box.Name != "RememberStaffSession")) throw new Exception("Unexpected setup checkbox.");
                 login.Close();
             }
             using (var dashboard = new StaffDashboard(null, true))

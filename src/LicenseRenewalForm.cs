@@ -104,7 +104,7 @@ internal sealed class LicenseRenewalForm : Form
         {
             await action();
         }
-        catch (Exception e) when (e is IOException or HttpRequestException or OperationCanceledException or System.Text.Json.JsonException)
+        catch (Exception e) when (e is IOException or InvalidDataException or HttpRequestException or OperationCanceledException or System.Text.Json.JsonException)
         {
             status.Text = e.Message;
         }

@@ -77,8 +77,9 @@ public sealed partial class MainForm : Form
                 if (message.Kind == WebSocketMessageType.Binary) { if (!host) await ViewerFrame(message.Payload, current, lifetime); continue; }
                 var p = Peer.Parse(message.Payload);
                 // These end the session on purpose, so a viewer does not try again. A host hears
-                // disconnect with an Id when a viewer leaves.
-                if (p.Type is "disconnect" or "kick" or "error" && (!host || p.Type != "error" && p.Id is null)) { ended = true; status.Text = p.Data ?? "Bağlantı karşı taraftan kapatıldı."; break; }
+                // disconnect with an Id when a viewer leaves. A rejoin refused while reconnecting
+                // (the customer is not back yet) keeps trying until the wait runs out.
+                if (p.Type is "disconnect" or "kick" or "error" && (!host || p.Type != "error" && p.Id is null)) { ended = p.Type != "error" || !reconnecting; status.Text = p.Data ?? "Bağlantı karşı taraftan kapatıldı."; break; }
                 if (host) await HostPacket(p, current, lifetime);
                 else if (p.Type == "connected") { connected = true; Connected(p, scope); }
                 else await ViewerPacket(p, current, lifetime);
@@ -434,6 +435,8 @@ public sealed partial class MainForm : Form
             overlay.Paint += (_, e) => { if (mark is { } drawn) AnnotationOverlay.Draw(e.Graphics, overlay.ClientRectangle, drawn); };
         }
         overlay.Bounds = MonitorBounds(views.TryGetValue(p.Id!, out var view) ? view.Monitor : "");
+        // Without TransparencyKey (Mono on X11) the window is cut to the mark instead.
+        if (!OperatingSystem.IsWindows()) { var shape = overlay.Region; overlay.Region = AnnotationOverlay.Shape(overlay.Size, mark.Value); shape?.Dispose(); }
         overlay.Show(); overlay.Invalidate();
         overlayTimer.Start();
     }
@@ -663,7 +666,8 @@ public sealed partial class MainForm : Form
             // Not awaited: a download runs through the replies this loop still has to read.
             case "browser-list" or "browser-download": _ = HandleBrowser(p); break;
             case "transfer-request": await ListFor(p, to, current, lifetime); break;
-            case "receiver-directory" when p.TransferId is not null && p.Name is not null: _ = SendToDirectory(p.TransferId, p.Name, from, current); break;
+            // The transfer window puts the folder in Action and the file in TransferId.
+            case "receiver-directory" when p.TransferId is not null && p.Action is not null: _ = SendToDirectory(p.TransferId, p.Action, from, current); break;
             case "receiver-save" when p.TransferId is not null: await PullFile(p, from, current, lifetime); break;
             case "file-offer" when p.TransferId is not null && p.Hash is not null: await Offered(p, from, current, lifetime); break;
             case "file-chunk" or "file-end" when p.TransferId is not null && incomingFiles.TryGetValue(p.TransferId, out var file) && incomingFrom[p.TransferId] == from:
@@ -715,7 +719,7 @@ public sealed partial class MainForm : Form
         var to = hosting ? from : null;
         try
         {
-            var directory = ExistingDirectory(p.Name ?? "");
+            var directory = ExistingDirectory(p.Action ?? "");
             var id = Guid.NewGuid().ToString("N");
             panelTargets[id] = (directory, p.TransferId!, from);
             downloadSources[id] = p.TransferId!;

@@ -192,11 +192,12 @@ public sealed partial class MainForm : Form
     /// <summary>
     /// Runs when the peer confirms persistence and does nothing without a transient identity. A
     /// DeviceKey from the packet replaces the old one; a null packet key keeps the existing one.
+    /// Control follows the box the consent question named, as it does for an enrollment.
     /// </summary>
     private void CompletePersistentEnable(Packet packet)
     {
         if (transientIdentity is not { } identity) return;
-        device = identity with { PersistentAccess = true, DeviceKey = packet.DeviceKey ?? identity.DeviceKey };
+        device = identity with { PersistentAccess = true, AllowControl = allowControl.Checked, DeviceKey = packet.DeviceKey ?? identity.DeviceKey };
         device.Save();
         transientIdentity = null;
         // Tag is set around the Checked change so the CheckedChanged handler does not call

@@ -38,8 +38,9 @@ sealed class MemberRegistrationForm:Form
     Add(root,"Ad soyad",fullName);Add(root,"E-posta",email);Add(root,"Telefon (zorunlu)",phone);Add(root,"Firma adı (zorunlu)",company);Add(root,"Kullanıcı adı",user);Add(root,"Parola (en az 12 karakter)",password);Add(root,"Parola tekrar",confirmation);
     var submit=new Button{Text="Üye ol ve giriş yap",Width=390,Height=40,BackColor=Brand.Green,ForeColor=Color.White};
     submit.Click+=async(_,_)=>{if(busy)return;
-      // Phone is the only field checked locally, and this happens before busy is set. An empty
-      // phone passes because Any over no characters is false.
+      // Phone is the only field checked locally, and this happens before busy is set. It is
+      // required, so one without any digit (an empty one too) is refused.
+      if(!phone.Text.Any(char.IsAsciiDigit)){status.ForeColor=Color.Firebrick;status.Text="Geçerli bir telefon numarası girin.";return;}
       if(phone.Text.Any(c=>!char.IsAsciiDigit(c)&&!" +-()".Contains(c))){status.ForeColor=Color.Firebrick;status.Text="Telefon yalnızca rakam, boşluk ve + - ( ) içerebilir.";return;}
       // A new client is made for each attempt, so a failed one can be disposed without ever
       // becoming Session.

@@ -156,7 +156,7 @@ internal static class Program
 			using var history = new SupportHistoryForm(staff, customer);
 			history.ShowDialog();
 		}
-		catch (Exception ex) when (ex is IOException or HttpRequestException or TaskCanceledException) { MessageBox.Show(ex.Message); }
+		catch (Exception ex) when (ex is IOException or InvalidDataException or HttpRequestException or TaskCanceledException) { MessageBox.Show(ex.Message); }
 	}
 
 	[STAThread]
@@ -391,14 +391,15 @@ internal static class Program
 		home?.SendHeartbeat();
 		foreach (var form in staffConnections.ToArray()) form.Close();
 		try { if (current != null) await current.Logout(); }
-		catch (Exception ex) when (ex is IOException or HttpRequestException or TaskCanceledException or JsonException) { }
+		catch (Exception ex) when (ex is IOException or InvalidDataException or HttpRequestException or TaskCanceledException or JsonException) { }
 		finally
 		{
 			// Disposal and window cleanup run whether or not the server logout succeeded.
 			current?.Dispose();
 			var old = dashboard;
 			dashboard = null;
-			if (old is not null) { old.AllowClose = true; old.Close(); }
+			// Enabled again first: Mono's Windows Forms ignores a close of a disabled form.
+			if (old is not null) { old.AllowClose = true; old.Enabled = true; old.Close(); }
 			// The window that opened the login is shown again.
 			if (loginOwner is { IsDisposed: false }) { loginOwner.Show(); loginOwner.Activate(); }
 			loginOwner = null;
@@ -426,7 +427,7 @@ internal static class Program
 			await current.Save(existing?.Id, editor.Value with { DeviceKey = connection.DeviceKey });
 			if (dashboard is { IsDisposed: false }) await dashboard.RefreshCustomers();
 		}
-		catch (Exception ex) when (ex is IOException or HttpRequestException or TaskCanceledException or JsonException)
+		catch (Exception ex) when (ex is IOException or InvalidDataException or HttpRequestException or TaskCanceledException or JsonException)
 		{
 			MessageBox.Show("Müşteri kaydedilemedi: " + ex.Message);
 		}

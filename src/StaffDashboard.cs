@@ -186,7 +186,7 @@ internal sealed class StaffDashboard : Form
         loading = true;
         foreach (var command in commands) command.Enabled = false;
         try { await action(); }
-        catch (Exception e) when (e is IOException or HttpRequestException or TaskCanceledException or JsonException)
+        catch (Exception e) when (e is IOException or InvalidDataException or HttpRequestException or TaskCanceledException or JsonException)
         {
             // Presence is cleared on copies of the records, so every row shows "Bilinmiyor" and
             // the notes show "Durum alınamadı" instead of stale online data.
@@ -212,8 +212,9 @@ internal sealed class StaffDashboard : Form
         // The form may have been disposed while the request was awaited, for example after a
         // sign-out.
         if (IsDisposed) return;
-        RebuildGroups();
+        // Set before the rows are drawn, so an empty list can still put its hint here.
         status.Text = "Durumlar 10 saniyede bir yenilenir. PC süresi Windows açılışından, toplam çevrimiçi süre sunucu kayıtlarından hesaplanır.";
+        RebuildGroups();
     }
 
     private void RebuildGroups()

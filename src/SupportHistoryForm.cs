@@ -34,7 +34,7 @@ internal sealed class SupportHistoryForm : Form
         // The button stays disabled for the request, which prevents duplicate submits. Input is
         // cleared only after AddNote succeeds, so the text survives a failure. Empty input is not
         // checked here. IsDisposed guards the case where the form closes mid-await.
-        save.Click += async (_, _) => { save.Enabled = false; try { await api.AddNote(new SupportNoteEdit(customer.DeviceId, customer.Server, input.Text, customer.TenantId)); input.Clear(); await LoadData(); } catch (Exception e) when (e is IOException or HttpRequestException or TaskCanceledException) { status.Text = e.Message; } finally { if (!IsDisposed) save.Enabled = true; } };
+        save.Click += async (_, _) => { save.Enabled = false; try { await api.AddNote(new SupportNoteEdit(customer.DeviceId, customer.Server, input.Text, customer.TenantId)); input.Clear(); await LoadData(); } catch (Exception e) when (e is IOException or InvalidDataException or HttpRequestException or TaskCanceledException) { status.Text = e.Message; } finally { if (!IsDisposed) save.Enabled = true; } };
         Controls.Add(tabs); Controls.Add(input); Controls.Add(save); Controls.Add(status);
         // Loading on Shown lets the window appear before the two awaited requests complete.
         Shown += async (_, _) => await LoadData();
@@ -59,7 +59,7 @@ internal sealed class SupportHistoryForm : Form
             history.Text = string.Join("\r\n", historyList.Select(x => $"{x.GetProperty("utc").GetDateTime().ToLocalTime():dd.MM.yyyy HH:mm} | {x.GetProperty("event").GetString()} | {x.GetProperty("user").GetString()} | {(x.GetProperty("seconds").ValueKind == JsonValueKind.Number ? ViewerForm.FormatDuration(TimeSpan.FromSeconds(x.GetProperty("seconds").GetDouble())) : "—")}"));
             status.Text = "Notlar sunucuda saklanır; yazar ve tarih otomatik eklenir.";
         }
-        catch (Exception e) when (e is IOException or HttpRequestException or TaskCanceledException) { if (!IsDisposed) status.Text = e.Message; }
+        catch (Exception e) when (e is IOException or InvalidDataException or HttpRequestException or TaskCanceledException) { if (!IsDisposed) status.Text = e.Message; }
     }
 
 }

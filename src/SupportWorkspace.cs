@@ -41,6 +41,9 @@ internal sealed class SupportWorkspace : Form
         form.TopLevel = false; form.FormBorderStyle = FormBorderStyle.None; form.Dock = DockStyle.Fill; page.Controls.Add(form);
         form.FormClosed += (_, _) => { pages.Remove(form); tabs.TabPages.Remove(page); page.Dispose(); };
         tabs.SelectedTab = page; form.Show();
+        // Show gives the form its handle on Windows, and Close raises FormClosed only for a form
+        // that has one; Mono leaves a form on a tab not yet shown without it, so it is made here.
+        _ = form.Handle;
     }
     internal bool AttachViewer(ViewerForm viewer, MainForm owner)
     {

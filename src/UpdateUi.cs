@@ -75,7 +75,8 @@ public static class UpdateUi
             if (trust is not null) handler.ServerCertificateCustomValidationCallback = (r, c, _, e) => trust(r.RequestUri!, c!, e);
             using HttpClient http = new(handler) { Timeout = TimeSpan.FromSeconds(20) };
             http.DefaultRequestHeaders.UserAgent.ParseAdd("HehSuper/" + component);
-            Uri baseUri = new(server);
+            // HttpClient takes only http(s); the ws(s) relay address maps to it as in StaffApiClient.
+            Uri baseUri = new UriBuilder(server.Trim()) { Scheme = server.Trim().StartsWith("wss:") ? "https" : "http" }.Uri;
             // Any architecture other than Arm64 gets the x64 package.
             string arch = RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "arm64" : "x64";
             string manifestPath = $"api/release/{component}/{arch}/manifest";
@@ -144,6 +145,9 @@ public static class UpdateUi
                 await File.WriteAllTextAsync(request, JsonSerializer.Serialize(new ApplyRequest(target, package, m, Environment.ProcessId, service)));
                 System.Diagnostics.ProcessStartInfo info = new(helper) { UseShellExecute = false, WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden };
                 info.ArgumentList.Add("--apply-update-with-progress"); info.ArgumentList.Add(request);
+                // The helper sits alone in the temp folder; under Mono it finds the program's
+                // libraries beside the running executable through MONO_PATH.
+                info.EnvironmentVariables["MONO_PATH"] = AppContext.BaseDirectory;
                 // The helper starts first, then the caller's exit callback runs, then the process
                 // ends so the target file can be released.
                 System.Diagnostics.Process.Start(info); await exit(); Environment.Exit(0);
@@ -273,8 +277,9 @@ public static class UpdateUi
             wasRunning = r.Service; if (wasRunning) RunSc("stop");
             report?.Invoke("Uygulamanın kapanması bekleniyor…");
             // Waits up to 30 s for the launching process. An ArgumentException from GetProcessById
-            // means that process has already exited.
-            try { using System.Diagnostics.Process old = System.Diagnostics.Process.GetProcessById(r.Pid); if (!old.WaitForExit(30000)) throw new IOException("Uygulama kapanmadı; güncelleme iptal edildi."); }
+            // means that process has already exited. HasExited is polled because Mono's WaitForExit
+            // returns false at once for a process this one did not start.
+            try { using System.Diagnostics.Process old = System.Diagnostics.Process.GetProcessById(r.Pid); if (!SpinWait.SpinUntil(() => old.HasExited, 30000)) throw new IOException("Uygulama kapanmadı; güncelleme iptal edildi."); }
             catch (ArgumentException) { }
             // The file can stay locked briefly after exit, so an exclusive open is retried every
             // 200 ms for 30 s before the last IOException is rethrown.

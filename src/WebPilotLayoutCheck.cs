@@ -16,7 +16,7 @@ internal static class WebPilotLayoutCheck
         Directory.CreateDirectory(dir);
         try
         {
-            using ViewerForm f = new(false, _ => Task.CompletedTask, () => Task.CompletedTask, "123456789");
+            using ViewerForm f = new(false, _ => Task.CompletedTask, () => Task.CompletedTask, "123456789", browserHost: true, webPilotV2: true);
             using Bitmap bitmap = new(960, 540);
             using (Graphics g = Graphics.FromImage(bitmap)) { g.Clear(Color.FromArgb(238, 248, 243)); using Font p = new("Segoe UI", 24, FontStyle.Bold); g.DrawString("WebPilot test görüntüsü", p, Brushes.DarkGreen, 60, 150); using Font b = new("Segoe UI", 14); g.DrawString("Canlı müşteri bağlantısı değildir.\nJPEG çözme ve masaüstü görüntüleme testi.", b, Brushes.Black, 60, 225); }
             using MemoryStream ms = new(); bitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);

@@ -3,19 +3,22 @@
 //   host      -> registered {Id: 9 digits, Password: 4-digit PIN, Token: device token, DeviceKey, Unattended}
 //                (the same Token, or an unseen saved identity, keeps its ID, PIN and key)
 //   join      -> waiting {Id: the viewer's relay id}; the host gets join {Id, Name, Control, Action};
-//                host accept {Id|To, Control} -> connected {Id, Name, Control, Size: free seconds, Offset: free sessions left}
+//                host accept {Id|To, Control} -> connected {Id, Name, Control, DeviceKey, Size: free seconds, Offset: free sessions left}
 //                host decline {Id|To} or a refused join -> error {Data: message}, then the socket closes
 //   viewer packets reach the host with Id set to the viewer's id; host packets reach the viewer
 //   named by To (or Id), or every approved viewer when neither is set, with Id set to "host";
+//   a browser-result keeps the Id its sender set (the transfer window's reply tag) either way;
 //   binary frames from the host go to the viewer named by the TargetedFrame ("HSF2" + id) they
 //   carry, or to every approved viewer; a viewer's frames go to its host; frame acknowledgements
 //   are ordinary packets and travel the same way.
 //   disconnect ends the sender's side: a leaving viewer is announced to its host as disconnect
-//   {Id}, a leaving host sends disconnect to its viewers. kick {Id|To} from the host removes a
+//   {Id}, a leaving host sends disconnect to its viewers; a host that drops without it only has
+//   its viewers' sockets closed, so they reconnect once it is back. kick {Id|To} from the host removes a
 //   viewer. enable-persistent {Token: device token} -> enable-persistent {identity, Unattended:
 //   true}; revoke clears it. Any host packet with UptimeSeconds (heartbeat, host, ...) updates
 //   presence. A viewer without a staff Token uses the free quota of its own registered computer
 //   (FreeDeviceId/FreeDeviceToken/FreeDevicePassword): 6 sessions a UTC day, 5 minutes each.
+//   presence {Id, Token} on a fresh socket -> presence {Control: that computer is online}, then close.
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -148,14 +151,15 @@ sealed class Relay(Store store)
         {
             if (type == "host") Register(link, p);
             else if (type == "join") Join(link, p);
+            else if (type == "presence") Probe(link, p);
             else if (type == "disconnect") End(link);
             return;
         }
-        if (type == "disconnect") End(link);
+        if (type == "disconnect") End(link, true);
         else if (link.Device is { } device) FromHost(link, device, type, p);
         else if (link.Approved && !RelayOnly.Contains(type))
         {
-            p["Id"] = link.ViewerId;
+            if (type != "browser-result" || Text(p, "Id") is null) p["Id"] = link.ViewerId;
             link.Host!.Send(p);
         }
     }
@@ -221,6 +225,14 @@ sealed class Relay(Store store)
         host.Send(new JsonObject { ["Type"] = "join", ["Id"] = link.ViewerId, ["Name"] = link.User, ["Control"] = Flag(p, "Control"), ["Action"] = Text(p, "Action") });
     }
 
+    /// <summary>The owner of a computer (its device token) asks whether that computer is connected, e.g. through its Windows service.</summary>
+    private void Probe(Link link, JsonObject p)
+    {
+        var online = Text(p, "Id") is { } id && devices.TryGetValue(id, out var device) && device.Token == Text(p, "Token") && device.Host is not null;
+        link.Send(new JsonObject { ["Type"] = "presence", ["Id"] = Text(p, "Id"), ["Control"] = online });
+        End(link);
+    }
+
     private void Refuse(Link link, string message, string? device, string? user = null)
     {
         link.Send(Packet("error", message));
@@ -256,7 +268,7 @@ sealed class Relay(Store store)
                 store.Audit("persistent_revoked", null, device.Id);
                 return;
         }
-        p["Id"] = "host";
+        if (type != "browser-result" || Text(p, "Id") is null) p["Id"] = "host";
         if (target is null) { foreach (var each in link.Viewers.Values) if (each.Approved) each.Send(p); }
         else if (viewer is { Approved: true }) viewer.Send(p);
     }
@@ -265,7 +277,7 @@ sealed class Relay(Store store)
     {
         viewer.Approved = true;
         viewer.Since = DateTime.UtcNow;
-        var packet = new JsonObject { ["Type"] = "connected", ["Id"] = viewer.ViewerId, ["Name"] = device.Id, ["Control"] = control };
+        var packet = new JsonObject { ["Type"] = "connected", ["Id"] = viewer.ViewerId, ["Name"] = device.Id, ["Control"] = control, ["DeviceKey"] = device.Key };
         if (viewer.FreeDevice is { } free)
         {
             // A free session is counted when it starts and is never given back.
@@ -300,7 +312,8 @@ sealed class Relay(Store store)
         foreach (var each in link.Viewers.Values) if (each.Approved) each.Send(data);
     }
 
-    private void End(Link link)
+    /// <summary>left: the sender said disconnect, so its session ends on purpose rather than dropping.</summary>
+    private void End(Link link, bool left = false)
     {
         if (link.Ended) return;
         link.Ended = true;
@@ -312,7 +325,7 @@ sealed class Relay(Store store)
                 device.Host = null; device.LastSeenUtc = now;
                 device.TotalOnlineSeconds += (long)(now - device.ConnectedUtc!.Value).TotalSeconds;
             }
-            foreach (var viewer in link.Viewers.Values.ToList()) { viewer.Send(Packet("disconnect", "Karşı bilgisayar bağlantıyı kapattı.")); End(viewer); }
+            foreach (var viewer in link.Viewers.Values.ToList()) { if (left) viewer.Send(Packet("disconnect", "Karşı bilgisayar bağlantıyı kapattı.")); End(viewer); }
         }
         else if (link.Host is { } host)
         {

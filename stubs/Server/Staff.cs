@@ -113,8 +113,10 @@ sealed class Store
         lock (Gate) return UserFor(token) is { } user ? handler(user, token!) : Error(401, "Oturum geçersiz veya süresi doldu. Yeniden giriş yapın.");
     }
 
+    // A device the relay has never seen is known to be offline; the client keeps "unknown" for a
+    // status it could not fetch.
     private SavedCustomer View(Customer c) => new(c.Id, c.Name, c.Group, c.DeviceId, c.Server, c.Notes, c.Favorite, !string.IsNullOrEmpty(c.Password),
-        Presence(c.DeviceId), c.DeviceKey ?? DeviceKey(c.DeviceId), c.TenantId, tenants.GetValueOrDefault(c.TenantId, ""));
+        Presence(c.DeviceId) ?? new(false, false, null, null, null, 0, null), c.DeviceKey ?? DeviceKey(c.DeviceId), c.TenantId, tenants.GetValueOrDefault(c.TenantId, ""));
     private Customer? Find(User user, string id) => customers.FirstOrDefault(c => c.Id == id && (user.IsAdmin || c.TenantId == user.TenantId));
 
     public void Map(WebApplication app)
@@ -142,8 +144,10 @@ sealed class Store
         api.MapPost("/register", (MemberRegistration body) =>
         {
             var name = body.UserName?.Trim() ?? "";
-            if (name.Length == 0 || string.IsNullOrEmpty(body.Password) || string.IsNullOrWhiteSpace(body.CompanyName) || string.IsNullOrWhiteSpace(body.FullName))
-                return Error(400, "Ad soyad, firma, kullanıcı adı ve parola gerekli.");
+            // The sign-up form marks phone and company as required and asks for at least 12 characters.
+            if (name.Length == 0 || string.IsNullOrWhiteSpace(body.CompanyName) || string.IsNullOrWhiteSpace(body.Phone))
+                return Error(400, "Telefon, firma adı ve kullanıcı adı gerekli.");
+            if (body.Password is not { Length: >= 12 }) return Error(400, "Parola en az 12 karakter olmalı.");
             User user;
             lock (Gate)
             {
@@ -151,7 +155,7 @@ sealed class Store
                 // A new member's licence ends at sign-up, so it has already passed: an admin must
                 // define an end date (the member can ask for one with a renewal request).
                 user = users[name] = new User(name, body.Password, NewTenant(body.CompanyName.Trim())) { ValidUntilUtc = DateTime.UtcNow };
-                user.FullName = body.FullName.Trim(); user.Email = body.Email?.Trim() ?? ""; user.Phone = body.Phone?.Trim() ?? "";
+                user.FullName = body.FullName?.Trim() ?? ""; user.Email = body.Email?.Trim() ?? ""; user.Phone = body.Phone?.Trim() ?? "";
             }
             Audit("register", name, tenant: user.TenantId);
             return Results.Ok(NewSession(user));
@@ -161,7 +165,7 @@ sealed class Store
         api.MapPost("/password", (HttpContext context, MemberPasswordEdit body) => Authed(context, (user, token) =>
         {
             if (!user.Matches(body.CurrentPassword)) return Error(400, "Mevcut parola hatalı.");
-            if (string.IsNullOrEmpty(body.NewPassword)) return Error(400, "Yeni parola gerekli.");
+            if (body.NewPassword is not { Length: >= 12 }) return Error(400, "Parola en az 12 karakter olmalı.");
             user.SetPassword(body.NewPassword);
             // Every session of this user ends; the caller gets a fresh one.
             foreach (var old in sessions.Where(s => s.Value.User == user).Select(s => s.Key).ToList()) sessions.Remove(old);
@@ -203,14 +207,17 @@ sealed class Store
             return Results.Ok(note);
         }));
         api.MapGet("/history", (HttpContext context, string deviceId, string? server, string? tenantId) => Authed(context, (user, _) =>
-            Results.Ok(audit.Where(e => e.DeviceId == deviceId && (e.TenantId is null ? user.IsAdmin || customers.Any(c => c.DeviceId == deviceId && c.TenantId == user.TenantId) : Visible(user, e.TenantId, tenantId)))
+            Results.Ok(audit.Where(e => e.DeviceId == deviceId && e.Utc > DateTime.UtcNow.AddDays(-30) && (e.TenantId is null ? user.IsAdmin || customers.Any(c => c.DeviceId == deviceId && c.TenantId == user.TenantId) : Visible(user, e.TenantId, tenantId)))
                 .OrderByDescending(e => e.Utc).ToArray())));
 
         api.MapGet("/renewals", (HttpContext context) => Authed(context, (user, _) =>
             Results.Ok(renewals.Where(r => user.IsAdmin || r.UserName == user.UserName).OrderByDescending(r => r.CreatedUtc).ToArray())));
         api.MapPost("/renewals", (HttpContext context, RenewalCreate body) => Authed(context, (user, _) =>
         {
-            // Requests wait for an administrator's decision; nothing here approves them.
+            // Requests wait for an administrator's decision; nothing here approves them. While one
+            // is open no second one is made, as the client's renewal window tells the member.
+            if (renewals.Any(r => r.UserName == user.UserName && r.Status is "pending" or "reviewing"))
+                return Error(409, "Bekleyen bir yenileme talebiniz var. Admin kararını bekleyin.");
             var request = new LicenseRenewal(Guid.NewGuid().ToString("N"), user.UserName, user.TenantId, tenants[user.TenantId], DateTime.UtcNow, "pending", body.Message?.Trim() ?? "");
             renewals.Add(request);
             Audit("renewal_requested", user.UserName, tenant: user.TenantId, detail: request.Id);

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -51,4 +52,36 @@ public sealed class StubServer : IDisposable
     }
 
     public void Dispose() { try { process.Kill(); } catch (InvalidOperationException) { } process.Dispose(); }
+}
+
+/// <summary>
+/// Mono's Windows Forms posts every async continuation to the first thread that made a control, so
+/// every in-process window test runs its body on this one thread, which pumps messages between them.
+/// </summary>
+static class Ui
+{
+    static readonly BlockingCollection<(Action Body, TaskCompletionSource<bool> Done)> work = new();
+
+    static Ui()
+    {
+        var thread = new Thread(() =>
+        {
+            using (new Control()) { }
+            while (true)
+            {
+                if (!work.TryTake(out var item, 20)) { Application.DoEvents(); continue; }
+                try { item.Body(); item.Done.SetResult(true); }
+                catch (Exception error) { item.Done.SetException(error); }
+            }
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+    }
+
+    public static void Run(Action body)
+    {
+        var done = new TaskCompletionSource<bool>();
+        work.Add((body, done));
+        done.Task.GetAwaiter().GetResult();
+    }
 }

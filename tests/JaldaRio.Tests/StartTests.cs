@@ -18,15 +18,18 @@ public class StartTests(StubServer server) : IClassFixture<StubServer>
     [Fact]
     public void HomeWindowShowsTheIdAndPinTheServerIssued()
     {
-        using var home = new MainForm(false, false, server.Url);
-        home.Show();
-        var id = Find<TextBox>(home, "OwnId");
-        var pin = Find<TextBox>(home, "OwnPassword");
-        Assert.True(Pump(() => id.Text.Length == 9), "no ID: " + id.Text);
-        Assert.Matches("^[0-9]{9}$", id.Text);
-        Assert.Matches("^[0-9]{4}$", pin.Text);
-        Assert.NotNull(Find<TextBox>(home, "TargetId"));
-        Assert.NotNull(Find<Button>(home, "ConnectCustomer"));
+        Ui.Run(() =>
+        {
+            using var home = new MainForm(false, false, server.Url);
+            home.Show();
+            var id = Find<TextBox>(home, "OwnId");
+            var pin = Find<TextBox>(home, "OwnPassword");
+            Assert.True(Pump(() => id.Text.Length == 9), "no ID: " + id.Text);
+            Assert.Matches("^[0-9]{9}$", id.Text);
+            Assert.Matches("^[0-9]{4}$", pin.Text);
+            Assert.NotNull(Find<TextBox>(home, "TargetId"));
+            Assert.NotNull(Find<Button>(home, "ConnectCustomer"));
+        });
     }
 
     [Fact]
