@@ -153,6 +153,12 @@ namespace JaldaRio
             /// Windows the Stopwatch reads the monotonic clock, which also starts at boot.
             /// </summary>
             public static long TickCount64 => OperatingSystem.IsWindows() ? (long)GetTickCount64() : (long)(Stopwatch.GetTimestamp() * 1000.0 / Stopwatch.Frequency);
+
+            /// <summary>
+            /// The program's own file. Off Windows Mono runs the program, so the process's main
+            /// module is the mono binary and the entry assembly is the program's executable.
+            /// </summary>
+            public static string? ProcessPath => OperatingSystem.IsWindows() ? Process.GetCurrentProcess().MainModule?.FileName : System.Reflection.Assembly.GetEntryAssembly()?.Location;
         }
 
         extension(double)

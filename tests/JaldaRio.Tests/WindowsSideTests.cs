@@ -78,7 +78,7 @@ public class WindowsSideTests(StubServer server) : IClassFixture<StubServer>
         static object? Pending() { using var key = Registry.CurrentUser.OpenSubKey(path); return key?.GetValue("EvroNixRestartOnce"); }
         Guid mine = Guid.NewGuid(), other = Guid.NewGuid();
         using (var key = Registry.CurrentUser.CreateSubKey(path)!)
-            key.SetValue("EvroNixRestartOnce", RestartContinuation.Command(System.Diagnostics.Process.GetCurrentProcess().MainModule!.FileName, other));
+            key.SetValue("EvroNixRestartOnce", RestartContinuation.Command(Environment.ProcessPath!, other));
         RestartContinuation.Cancel(mine);
         Assert.NotNull(Pending());
         RestartContinuation.Cancel(other);

@@ -1,0 +1,147 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text.Json;
+using Xunit;
+
+namespace JaldaRio.Tests;
+
+/// <summary>The server stand-in started with a releases folder of its own.</summary>
+public sealed class ReleaseServer : IDisposable
+{
+    readonly Process process;
+    public string Folder { get; } = Path.Combine(Path.GetTempPath(), "jaldario-releases-" + Guid.NewGuid().ToString("N"));
+    public string Url { get; }
+
+    public ReleaseServer()
+    {
+        Directory.CreateDirectory(Folder);
+        var root = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root)!;
+        var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
+        var dll = Path.Combine(root, "stubs", "Server", "bin", "Debug", "net10.0", "Server.dll");
+        process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {port} \"--releases={Folder}\"") { UseShellExecute = false, RedirectStandardOutput = true })!;
+        process.StandardOutput.ReadLine();
+        Url = $"ws://127.0.0.1:{port}/ws";
+    }
+
+    /// <summary>Leaves only this package in the folder and returns the manifest the server signs for it.</summary>
+    public ReleaseManifest Publish(string version, string file)
+    {
+        foreach (var old in Directory.GetFiles(Folder)) File.Delete(old);
+        File.Copy(file, Path.Combine(Folder, $"client-x64-{version}.exe"));
+        using var http = new HttpClient();
+        return http.GetFromJsonAsync<ReleaseManifest>(Url.Replace("ws://", "http://").Replace("/ws", "/api/release/client/x64/manifest")).Result!;
+    }
+
+    public void Dispose() { try { process.Kill(); } catch (InvalidOperationException) { } process.Dispose(); Directory.Delete(Folder, true); }
+}
+
+/// <summary>Updates: the check against the server's signed manifest, the apply helper, and the manifest and file checks.</summary>
+public class UpdateTests(ReleaseServer server) : IClassFixture<ReleaseServer>
+{
+    /// <summary>The client's own version moved on by step builds (0 is the running version).</summary>
+    static string Release(int step) { var v = typeof(UpdateUi).Assembly.GetName().Version; return new Version(v.Major, v.Minor, v.Build + step, v.Revision).ToString(); }
+
+    static string Temp(params string[] copies)
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "jaldario-update-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        foreach (var name in copies) File.Copy(Client.Exe, Path.Combine(folder, name));
+        return folder;
+    }
+
+    [Theory]
+    [InlineData(1, "{0} sürümü var. Şimdi indirip kurmak istiyor musunuz?")]
+    [InlineData(0, "Heh Süper güncel.")]
+    public void CheckOffersOnlyANewerRelease(int step, string expected)
+    {
+        var version = Release(step);
+        server.Publish(version, Client.Exe);
+        // Mono's Windows Forms context posts to a control of whichever thread first used it, so
+        // the check's awaits are queued here and run between DoEvents.
+        var posted = new System.Collections.Concurrent.ConcurrentQueue<Action>();
+        var previous = SynchronizationContext.Current;
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        SynchronizationContext.SetSynchronizationContext(new Queued(posted));
+        // The message boxes are answered No / OK and their texts kept, as the user would read them.
+        var seen = new List<string>();
+        using var owner = new Form();
+        using var answer = new System.Windows.Forms.Timer { Interval = 100 };
+        answer.Tick += (_, _) =>
+        {
+            foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && f.Text == "Heh Süper güncellemesi").ToArray())
+            {
+                seen.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(box)!);
+                box.Controls.OfType<Button>().First(b => b.Text is "No" or "OK").PerformClick();
+            }
+        };
+        answer.Start();
+        try
+        {
+            var check = UpdateUi.Check(owner, server.Url, "client", () => throw new InvalidOperationException("no exit in a test"));
+            Assert.True(StartTests.Pump(() => { while (posted.TryDequeue(out var run)) run(); return check.IsCompleted; }));
+        }
+        finally { SynchronizationContext.SetSynchronizationContext(previous); WindowsFormsSynchronizationContext.AutoInstall = true; }
+        Assert.Equal([string.Format(expected, version)], seen);
+    }
+
+    sealed class Queued(System.Collections.Concurrent.ConcurrentQueue<Action> posted) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback run, object? state) => posted.Enqueue(() => run(state));
+    }
+
+    [Theory]
+    [InlineData(1, null)]
+    [InlineData(0, "Eski sürüm kurulamaz.")]
+    public void HelperReplacesTheTargetOnlyWithANewerVerifiedRelease(int step, string? refusal)
+    {
+        // The helper is the program started with the apply switch, as Check starts its copy; the
+        // target stands for the installed executable and is not restarted here.
+        var folder = Temp("JaldaRio.exe", "package.exe");
+        string target = Path.Combine(folder, "JaldaRio.exe"), package = Path.Combine(folder, "package.exe"), request = Path.Combine(folder, "update.json");
+        File.AppendAllText(package, "newer");
+        var manifest = server.Publish(Release(step), package);
+        // The helper first waits for the process that started it; here one that ends three seconds later.
+        using var old = Process.Start(new ProcessStartInfo("sleep", "3") { UseShellExecute = false })!;
+        File.WriteAllText(request, JsonSerializer.Serialize(new { Target = target, Package = package, Manifest = manifest, Pid = old.Id, Service = false, Restart = false }));
+        var (code, _) = Client.Run("--apply-update", request);
+        Assert.Equal(refusal is null ? 0 : 1, code);
+        if (refusal is null) Assert.Equal(File.ReadAllBytes(package), File.ReadAllBytes(target));
+        else Assert.StartsWith("System.IO.InvalidDataException: " + refusal, File.ReadAllText(Path.Combine(folder, "update-error.txt")));
+        Assert.Equal(refusal is null, File.Exists(target + ".previous"));
+    }
+
+    [Theory]
+    [InlineData("signed", null)]
+    [InlineData("signature", "Güncellemenin dijital imzası doğrulanamadı.")]
+    [InlineData("component", "Güncelleme bildirimi geçersiz.")]
+    public void ManifestMustBeSignedForThisComponent(string change, string? refusal)
+    {
+        var m = server.Publish("9.0.0.0", Client.Exe);
+        var signature = Convert.FromBase64String(m.Signature); signature[10] ^= 1;
+        if (change == "signature") m = m with { Signature = Convert.ToBase64String(signature) };
+        var error = Record.Exception(() => ReleaseSecurity.Verify(m, change == "component" ? "server" : "client"));
+        Assert.Equal(refusal, error?.Message);
+        if (error is not null) Assert.IsType<InvalidDataException>(error);
+    }
+
+    [Theory]
+    [InlineData(0, false)]
+    [InlineData(0, true)]
+    [InlineData(1, false)]
+    public void DownloadedFileMustMatchTheManifest(int extra, bool flip)
+    {
+        var file = Path.Combine(Temp("package.exe"), "package.exe");
+        var m = server.Publish("9.0.0.0", file);
+        var bytes = File.ReadAllBytes(file);
+        if (flip) bytes[bytes.Length / 2] ^= 1;
+        File.WriteAllBytes(file, [.. bytes, .. new byte[extra]]);
+        var error = Record.Exception(() => ReleaseSecurity.VerifyFile(file, m).GetAwaiter().GetResult());
+        Assert.Equal(extra == 0 && !flip ? null : "Güncelleme dosyasının boyutu veya SHA-256 değeri uyuşmuyor.", error?.Message);
+    }
+}
