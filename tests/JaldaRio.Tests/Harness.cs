@@ -78,6 +78,10 @@ static class Ui
         thread.Start();
     }
 
+    /// <summary>Starts the thread before any test can make a control on another one.</summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Start() => Run(() => { });
+
     public static void Run(Action body)
     {
         var done = new TaskCompletionSource<bool>();

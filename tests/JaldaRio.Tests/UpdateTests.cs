@@ -62,37 +62,25 @@ public class UpdateTests(ReleaseServer server) : IClassFixture<ReleaseServer>
     {
         var version = Release(step);
         server.Publish(version, Client.Exe);
-        // Mono's Windows Forms context posts to a control of whichever thread first used it, so
-        // the check's awaits are queued here and run between DoEvents.
-        var posted = new System.Collections.Concurrent.ConcurrentQueue<Action>();
-        var previous = SynchronizationContext.Current;
-        WindowsFormsSynchronizationContext.AutoInstall = false;
-        SynchronizationContext.SetSynchronizationContext(new Queued(posted));
-        // The message boxes are answered No / OK and their texts kept, as the user would read them.
         var seen = new List<string>();
-        using var owner = new Form();
-        using var answer = new System.Windows.Forms.Timer { Interval = 100 };
-        answer.Tick += (_, _) =>
+        Ui.Run(() =>
         {
-            foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && f.Text == "Heh Süper güncellemesi").ToArray())
+            // The message boxes are answered No / OK and their texts kept, as the user would read them.
+            using var owner = new Form();
+            using var answer = new System.Windows.Forms.Timer { Interval = 100 };
+            answer.Tick += (_, _) =>
             {
-                seen.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(box)!);
-                box.Controls.OfType<Button>().First(b => b.Text is "No" or "OK").PerformClick();
-            }
-        };
-        answer.Start();
-        try
-        {
+                foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && f.Text == "Heh Süper güncellemesi").ToArray())
+                {
+                    seen.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(box)!);
+                    box.Controls.OfType<Button>().First(b => b.Text is "No" or "OK").PerformClick();
+                }
+            };
+            answer.Start();
             var check = UpdateUi.Check(owner, server.Url, "client", () => throw new InvalidOperationException("no exit in a test"));
-            Assert.True(StartTests.Pump(() => { while (posted.TryDequeue(out var run)) run(); return check.IsCompleted; }));
-        }
-        finally { SynchronizationContext.SetSynchronizationContext(previous); WindowsFormsSynchronizationContext.AutoInstall = true; }
+            Assert.True(StartTests.Pump(() => check.IsCompleted));
+        });
         Assert.Equal([string.Format(expected, version)], seen);
-    }
-
-    sealed class Queued(System.Collections.Concurrent.ConcurrentQueue<Action> posted) : SynchronizationContext
-    {
-        public override void Post(SendOrPostCallback run, object? state) => posted.Enqueue(() => run(state));
     }
 
     [Theory]
