@@ -106,6 +106,8 @@ public sealed partial class MainForm : Form
         session = null;
         var current = peer; peer = null;
         Teardown(false);
+        // The session's last status would otherwise stay, e.g. "… bağlandı" after a pause.
+        status.Text = "Bağlantı kapandı.";
         _ = Leave(current, lifetime);
     }
 
