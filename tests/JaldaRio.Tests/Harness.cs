@@ -27,20 +27,22 @@ static class Client
 }
 
 /// <summary>The relay and staff API stand-in from stubs/Server, started on a free loopback port.</summary>
-public sealed class StubServer : IDisposable
+public class StubServer : IDisposable
 {
     readonly Process process;
     public string Url { get; }
     public string Http => Url.Replace("ws://", "http://").Replace("/ws", "/");
 
-    public StubServer()
+    public StubServer() : this("") { }
+
+    protected StubServer(string options)
     {
         var root = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root)!;
         var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
         int port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
         var dll = Path.Combine(root, "stubs", "Server", "bin", "Debug", "net10.0", "Server.dll");
-        process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {port}") { UseShellExecute = false, RedirectStandardOutput = true })!;
+        process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {port} {options}") { UseShellExecute = false, RedirectStandardOutput = true })!;
         process.StandardOutput.ReadLine();
         Url = $"ws://127.0.0.1:{port}/ws";
         for (int i = 0; i < 100; i++)
@@ -51,7 +53,7 @@ public sealed class StubServer : IDisposable
         throw new IOException("The server stand-in did not start.");
     }
 
-    public void Dispose() { try { process.Kill(); } catch (InvalidOperationException) { } process.Dispose(); }
+    public virtual void Dispose() { try { process.Kill(); } catch (InvalidOperationException) { } process.Dispose(); }
 }
 
 /// <summary>

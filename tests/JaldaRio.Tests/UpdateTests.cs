@@ -1,8 +1,6 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text.Json;
 using Xunit;
@@ -10,24 +8,13 @@ using Xunit;
 namespace JaldaRio.Tests;
 
 /// <summary>The server stand-in started with a releases folder of its own.</summary>
-public sealed class ReleaseServer : IDisposable
+public sealed class ReleaseServer : StubServer
 {
-    readonly Process process;
-    public string Folder { get; } = Path.Combine(Path.GetTempPath(), "jaldario-releases-" + Guid.NewGuid().ToString("N"));
-    public string Url { get; }
+    public string Folder { get; }
 
-    public ReleaseServer()
-    {
-        Directory.CreateDirectory(Folder);
-        var root = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root)!;
-        var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port; listener.Stop();
-        var dll = Path.Combine(root, "stubs", "Server", "bin", "Debug", "net10.0", "Server.dll");
-        process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {port} \"--releases={Folder}\"") { UseShellExecute = false, RedirectStandardOutput = true })!;
-        process.StandardOutput.ReadLine();
-        Url = $"ws://127.0.0.1:{port}/ws";
-    }
+    public ReleaseServer() : this(Path.Combine(Path.GetTempPath(), "jaldario-releases-" + Guid.NewGuid().ToString("N"))) { }
+
+    ReleaseServer(string folder) : base("\"--releases=" + Directory.CreateDirectory(folder).FullName + "\"") => Folder = folder;
 
     /// <summary>Leaves only this package in the folder and returns the manifest the server signs for it.</summary>
     public ReleaseManifest Publish(string version, string file)
@@ -38,7 +25,7 @@ public sealed class ReleaseServer : IDisposable
         return http.GetFromJsonAsync<ReleaseManifest>(Url.Replace("ws://", "http://").Replace("/ws", "/api/release/client/x64/manifest")).Result!;
     }
 
-    public void Dispose() { try { process.Kill(); } catch (InvalidOperationException) { } process.Dispose(); Directory.Delete(Folder, true); }
+    public override void Dispose() { base.Dispose(); Directory.Delete(Folder, true); }
 }
 
 /// <summary>Updates: the check against the server's signed manifest, the apply helper, and the manifest and file checks.</summary>
