@@ -275,6 +275,9 @@ sealed class Relay(Store store)
 
     private void Accept(Device device, Link viewer, bool control)
     {
+        // Joins wait for the host, so the day's free count is checked again as each one starts.
+        if (viewer.FreeDevice is { } waiting && FreeUsed(waiting) >= FreeSessions)
+        { Refuse(viewer, $"Bu bilgisayarın bugünkü {FreeSessions} ücretsiz bağlantı hakkı doldu.", device.Id, viewer.User); return; }
         viewer.Approved = true;
         viewer.Since = DateTime.UtcNow;
         var packet = new JsonObject { ["Type"] = "connected", ["Id"] = viewer.ViewerId, ["Name"] = device.Id, ["Control"] = control, ["DeviceKey"] = device.Key };

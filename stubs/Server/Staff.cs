@@ -122,17 +122,6 @@ sealed class Store
     public void Map(WebApplication app)
     {
         var api = app.MapGroup("/api/staff");
-        api.MapPost("/setup", (StaffCredentials body) =>
-        {
-            // First-run setup only creates an administrator while none exists.
-            lock (Gate)
-            {
-                if (users.Values.Any(u => u.IsAdmin)) return Error(409, "Kurulum zaten yapılmış; yönetici hesabıyla giriş yapın.");
-                if (string.IsNullOrWhiteSpace(body.UserName) || string.IsNullOrEmpty(body.Password)) return Error(400, "Kullanıcı adı ve parola gerekli.");
-                var admin = users[body.UserName.Trim()] = new User(body.UserName.Trim(), body.Password, NewTenant("Yönetim")) { IsAdmin = true };
-                return Results.Ok(NewSession(admin));
-            }
-        });
         api.MapPost("/login", (StaffCredentials body) =>
         {
             User? user;
