@@ -220,8 +220,10 @@ internal sealed class StaffDashboard : Form
     private void RebuildGroups()
     {
         // Nodes are rebuilt from scratch on every load, so the counts in their labels always match
-        // the current records.
-        groups.BeginUpdate(); groups.Nodes.Clear();
+        // the current records. Removing the selected node raises AfterSelect for the node that
+        // takes its place, so the selection is dropped first and the earlier filter put back.
+        string keep = filter;
+        groups.BeginUpdate(); groups.SelectedNode = null; groups.Nodes.Clear(); filter = keep;
         TreeNode all = groups.Nodes.Add($"Tüm müşteriler ({records.Length})"); all.Tag = "all";
         groups.Nodes.Add($"Favoriler ({records.Count(c => c.Favorite)})").Tag = "favorites";
         TreeNode company = groups.Nodes.Add("Firma / gruplar"); company.Tag = "all";

@@ -18,7 +18,7 @@ public class StaffTests(StubServer server) : IClassFixture<StubServer>
 {
     static readonly Random random = new();
     static string NewDevice() { lock (random) return random.Next(100_000_000, 999_999_999).ToString(); }
-    static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(owner)!;
+    internal static T Field<T>(object owner, string name) => (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(owner)!;
     // Away from the test's own context, so a blocking wait cannot meet a posted continuation.
     static T Wait<T>(Func<Task<T>> call) => Task.Run(call).GetAwaiter().GetResult();
 
@@ -126,6 +126,29 @@ public class StaffTests(StubServer server) : IClassFixture<StubServer>
         _ = dashboard.RefreshCustomers();
         Assert.True(StartTests.Pump(() => Row(second.DeviceId) is null && Row(first.DeviceId) is not null));
         Assert.Equal("Müşteri bulunamadı.", Assert.Throws<InvalidDataException>(() => Wait(async () => { await api.Delete(second.Id); return 0; })).Message);
+    });
+
+    [Fact]
+    public void DashboardRefreshKeepsTheChosenFilterAndTheSelectedCustomer() => Ui.Run(() =>
+    {
+        using var api = Wait(Admin);
+        var tag = Guid.NewGuid().ToString("N")[..6];
+        var saved = new[] { "A", "B" }.Select(name => Wait(() => api.Save(null, new(name + " " + tag, "Şube " + tag, NewDevice(), server.Url, "", true)))).ToArray();
+        Wait(() => api.Save(null, new("C " + tag, "Şube " + tag, NewDevice(), server.Url, "", false)));
+        using var dashboard = new StaffDashboard(api);
+        dashboard.Show();
+        var (grid, groups) = (Field<DataGridView>(dashboard, "customers"), Field<TreeView>(dashboard, "groups"));
+        Assert.True(StartTests.Pump(() => groups.Nodes.Count == 3 && !Field<bool>(dashboard, "loading")));
+        groups.SelectedNode = groups.Nodes[1];
+        var rows = grid.Rows.Cast<DataGridViewRow>();
+        var chosen = rows.Where(r => saved.Any(c => c.Id == ((SavedCustomer)r.Tag).Id)).Last();
+        grid.CurrentCell = chosen.Cells[0];
+        Assert.True(chosen.Index > 0);
+        _ = dashboard.RefreshCustomers();
+        Assert.True(StartTests.Pump(() => !Field<bool>(dashboard, "loading")));
+        Assert.Equal("favorites", groups.SelectedNode.Tag);
+        Assert.All(rows, r => Assert.True(((SavedCustomer)r.Tag).Favorite));
+        Assert.Equal(((SavedCustomer)chosen.Tag).Id, ((SavedCustomer)grid.CurrentRow.Tag).Id);
     });
 
     [Fact]
