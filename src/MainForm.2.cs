@@ -92,18 +92,21 @@ public sealed partial class MainForm : Form
         {
             try
             {
+                // hostClipboardSequence is passed by ref once a tick, so every watcher sees the same
+                // change; HandleAssist also sets it after writing the clipboard and when a watcher
+                // registers, so a text written from a viewer is not sent back.
+                var changed = clipboardWatchers.Count > 0 && SessionClipboard.SequenceChanged(ref hostClipboardSequence); var text = changed ? SessionClipboard.ReadText() : null;
                 // Walks a snapshot because entries are removed or rewritten inside the loop.
                 foreach (var watcher in clipboardWatchers.ToArray())
                 {
                     var id = watcher.Key; var sent = watcher.Value; var incoming = peer;
                     // A watcher is dropped once there is no peer or no session.
                     if (incoming == null || session == null) { clipboardWatchers.Remove(id); continue; }
-                    // hostClipboardSequence is passed by ref; HandleAssist also sets it after
-                    // writing the clipboard and when a watcher registers. A watcher stored as
-                    // false has the current text (1 to 7000 characters) sent once and is then
-                    // marked true. A watcher stored as true reads nothing here.
-                    if (SessionClipboard.SequenceChanged(ref hostClipboardSequence))
-                    { var text = sent ? null : SessionClipboard.ReadText(); if (text is { Length: > 0 and <= 7000 }) await incoming.Send(new("assist-result", Action:"clipboard", Id:id, Data:text)); sent = true; clipboardWatchers[id] = true; }
+                    // A watcher stored as false has the changed text (1 to 7000 characters) sent
+                    // once as "clipboard" and is then marked true. A watcher stored as true gets
+                    // each changed text as "clipboard-change".
+                    if (changed)
+                    { if (text is { Length: > 0 and <= 7000 }) await incoming.Send(new("assist-result", Action: sent ? "clipboard-change" : "clipboard", Id:id, Data:text)); clipboardWatchers[id] = true; }
                 }
                 // Each end note is claimed on this tick and sent only if a peer exists at that
                 // moment.

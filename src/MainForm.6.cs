@@ -491,8 +491,9 @@ public sealed partial class MainForm : Form
                 ReceiveFile, SendChat, DropFiles, connection.Server, connection.TenantId, p.Action is "webpilot" or "webpilot-v2", p.Action == "webpilot-v2");
             viewer = open;
             open.FormClosing += new ViewerCloseScope { openedViewer = open, sessionScope = scope }.OnViewerClosing;
-            // Forgotten first, so the session end that follows does not close it a second time.
-            open.FormClosed += (_, _) => { if (ReferenceEquals(viewer, created)) viewer = null; };
+            // Forgotten first, so the session end that follows does not close it a second time;
+            // its service report is finished here instead.
+            open.FormClosed += (_, _) => { if (ReferenceEquals(viewer, created)) { viewer = null; created.FinishSupportReport(Program.Authenticated); } };
             if (TopLevelControl is not SupportWorkspace workspace || !workspace.AttachViewer(open, this)) Program.ShowViewer(open, this);
         }
         scope.closedHandler = scope.OnViewerClosed;

@@ -96,7 +96,7 @@ internal sealed class RemoteTasksForm : Form
         pending = false;
         page = result.Page;
         // The selected PID is remembered before the rows are cleared, so the same process stays
-        // highlighted if it is still on the page.
+        // current and highlighted if it is still on the page.
         var selected = (grid.CurrentRow?.Tag as RemoteProcessItem)?.Pid;
         grid.Rows.Clear();
         foreach (var item in result.Items)
@@ -106,7 +106,7 @@ internal sealed class RemoteTasksForm : Form
             var index = grid.Rows.Add(item.Name, item.Pid, item.Cpu, (item.Memory / 1048576d).ToString("F1"), (item.IoBytesPerSecond / 1024.0).ToString("F0"));
             grid.Rows[index].Tag = item;
             if (item.Pid == selected)
-                grid.Rows[index].Selected = true;
+                grid.CurrentCell = grid.Rows[index].Cells[0];
         }
         state.Text = $"{result.Total} işlem · Sayfa {page + 1} · 3 sn yenileme";
     }

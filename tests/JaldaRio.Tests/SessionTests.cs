@@ -29,50 +29,134 @@ public class SessionTests(StubServer server) : IClassFixture<StubServer>
     [InlineData(DialogResult.Yes)]
     [InlineData(DialogResult.No)]
     [InlineData(DialogResult.Cancel)]
-    public void TheCustomerDecidesEachJoin(DialogResult answer)
+    public void TheCustomerDecidesEachJoin(DialogResult answer) => Ui.Run(() =>
     {
-        Ui.Run(() =>
+        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "jaldario-" + Guid.NewGuid().ToString("N"))).FullName;
+        File.WriteAllText(Path.Combine(folder, "listed.txt"), "x");
+        using var host = new MainForm(false, false, server.Url);
+        var (peer, packets) = Join(host, answer);
+        using var _peer = peer;
+        Assert.Equal("waiting", packets[0].Type);
+        if (answer == DialogResult.Cancel) { Assert.Equal("error", packets[1].Type); Assert.Contains("reddetti", packets[1].Data); return; }
+        Assert.Equal(("connected", answer == DialogResult.Yes), (packets[1].Type, packets[1].Control));
+        var reply = Step(async () =>
         {
-            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "jaldario-" + Guid.NewGuid().ToString("N"))).FullName;
-            File.WriteAllText(Path.Combine(folder, "listed.txt"), "x");
-            using var host = new MainForm(false, false, server.Url);
-            host.Show();
-            var id = StartTests.Find<TextBox>(host, "OwnId");
-            var pin = StartTests.Find<TextBox>(host, "OwnPassword");
-            Assert.True(StartTests.Pump(() => pin.Text.Length == 4));
-            // Mono shows the question as a form of its own, so its button can be pressed from here.
-            using var click = new System.Windows.Forms.Timer { Interval = 200 };
-            click.Tick += (_, _) =>
-            {
-                foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Text == "Heh Süper · Bağlantı isteği").ToArray())
-                    form.Controls.OfType<Button>().Single(b => b.Text == answer.ToString()).PerformClick();
-            };
-            click.Start();
-            var (ownId, ownPin) = (id.Text, pin.Text);
-            var viewer = Task.Run(async () =>
-            {
-                using var api = new StaffApiClient(server.Url);
-                await api.Login(new StaffCredentials("admin", "1"));
-                using var socket = new ClientWebSocket();
-                await socket.ConnectAsync(new Uri(server.Url), CancellationToken.None);
-                using var peer = new Peer(socket);
-                await peer.Send(new("join", ownId, ownPin, "Test", Action: "frames-v1", Token: api.Token));
-                var replies = new List<Packet> { await Next(peer), await Next(peer) };
-                if (replies[1].Type != "connected") return replies;
-                await peer.Send(new("transfer-request", To: "host", TransferId: folder));
-                await peer.Send(new("assist", Action: "probe", Offset: 7));
-                replies.Add(await Next(peer));
-                return replies;
-            });
-            Assert.True(StartTests.Pump(() => viewer.IsCompleted, 30_000));
-            var packets = viewer.Result;
-            Assert.Equal("waiting", packets[0].Type);
-            if (answer == DialogResult.Cancel) { Assert.Equal("error", packets[1].Type); Assert.Contains("reddetti", packets[1].Data); return; }
-            Assert.Equal(("connected", answer == DialogResult.Yes), (packets[1].Type, packets[1].Control));
-            if (answer == DialogResult.No) Assert.Equal(("assist-result", "probe", 7L), (packets[2].Type, packets[2].Action, packets[2].Offset));
-            // The folder listing keeps the tag the transfer window waits for.
-            else Assert.True(packets[2] is { Type: "browser-result", Id: "transfer" } && packets[2].Entries!.Any(e => e.Name == "listed.txt"), packets[2].ToString());
+            await peer.Send(new("transfer-request", To: "host", TransferId: folder));
+            await peer.Send(new("assist", Action: "probe", Offset: 7));
+            return await Next(peer);
         });
+        if (answer == DialogResult.No) Assert.Equal(("assist-result", "probe", 7L), (reply.Type, reply.Action, reply.Offset));
+        // The folder listing keeps the tag the transfer window waits for.
+        else Assert.True(reply is { Type: "browser-result", Id: "transfer" } && reply.Entries!.Any(e => e.Name == "listed.txt"), reply.ToString());
+    });
+
+    /// <summary>
+    /// Each change of the host's clipboard reaches a "changes" watcher, but the text the viewer
+    /// itself wrote there is not sent back.
+    /// </summary>
+    [Fact]
+    public void HostClipboardChangesReachTheWatchingViewer() => Ui.Run(() =>
+    {
+        using var host = new MainForm(false, false, server.Url);
+        var (peer, _) = Join(host, DialogResult.Yes);
+        using var _peer = peer;
+        Step(async () => { await peer.Send(new("assist", Action: "clipboard-watch", Data: "changes")); return 0; });
+        Assert.True(StartTests.Pump(() => StaffTests.Field<Dictionary<string, bool>>(host, "clipboardWatchers").Count == 1));
+        Clipboard.SetText("birinci");
+        Assert.Equal("birinci", Step(() => NextClipboardChange(peer)));
+        Step(async () => { await peer.Send(new("assist", Action: "clipboard-set", Data: "ikinci")); return 0; });
+        Assert.True(StartTests.Pump(() => Clipboard.GetText() == "ikinci"));
+        Clipboard.SetText("üçüncü");
+        Assert.Equal("üçüncü", Step(() => NextClipboardChange(peer)));
+    });
+
+    /// <summary>Closing the viewer window without a note ends the session and saves its report draft.</summary>
+    [Fact]
+    public void ClosingTheViewerSavesTheServiceReportDraft() => Ui.Run(() =>
+    {
+        using var host = new MainForm(false, false, server.Url);
+        host.Show();
+        var (id, pin) = (StartTests.Find<TextBox>(host, "OwnId"), StartTests.Find<TextBox>(host, "OwnPassword"));
+        Assert.True(StartTests.Pump(() => pin.Text.Length == 4));
+        using var approve = Answer("Heh Süper · Bağlantı isteği", "Yes");
+        using var noNote = Answer("Bağlantıyı kapat", "Notsuz kapat");
+        using var support = new MainForm(true, false, server.Url, requireOwnStorage: true);
+        support.Show();
+        Assert.True(support.PasteInviteText(new ConnectionInvite(id.Text, pin.Text).Text, true));
+        ViewerForm? viewer = null;
+        Assert.True(StartTests.Pump(() => (viewer = StaffTests.Field<ViewerForm?>(support, "viewer")) is { ReceivedFrameCount: > 0 }, 30_000));
+        var drafts = ServiceReport.DirectoryFor(null);
+        bool Saved() => Directory.Exists(drafts) && Directory.GetFiles(drafts, "*.json").Any(f => JsonSerializer.Deserialize<ServiceReport>(File.ReadAllText(f))!.DeviceId == id.Text);
+        Assert.False(Saved());
+        viewer!.Close();
+        Assert.True(StartTests.Pump(() => viewer.IsDisposed && Saved()));
+        Assert.False(StaffTests.Field<bool>(support, "approved"));
+    });
+
+    /// <summary>After a refresh the highlighted process is still the current row, so the stop names it.</summary>
+    [Fact]
+    public void ProcessStopActsOnTheProcessChosenBeforeARefresh() => Ui.Run(() =>
+    {
+        var sent = new List<(string Command, string Data)>();
+        using var form = new RemoteTasksForm((command, data, _) => { sent.Add((command, data)); return Task.CompletedTask; }, true);
+        form.Show();
+        var page = new RemoteProcessPage(3, 0, [new(1, 10, "init", 0, 0, 0), new(200, 20, "editor", 1, 0, 0), new(300, 30, "shell", 2, 0, 0)]);
+        form.UpdateProcesses(page);
+        var grid = StaffTests.Field<DataGridView>(form, "grid");
+        grid.CurrentCell = grid.Rows[1].Cells[0];
+        form.UpdateProcesses(page);
+        form.UpdateProcesses(page);
+        using var yes = Answer("İşlemi sonlandır", "Yes");
+        form.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Single(b => b.Text == "İşlemi sonlandır").PerformClick();
+        Assert.True(StartTests.Pump(() => sent.Any(s => s.Command == "process-stop")));
+        Assert.Equal(new ProcessStopRequest(200, 20), JsonSerializer.Deserialize<ProcessStopRequest>(sent.Single(s => s.Command == "process-stop").Data));
+    });
+
+    /// <summary>Presses a button of every open form with the given title, as a person answering it.</summary>
+    static System.Windows.Forms.Timer Answer(string title, string button)
+    {
+        // Mono shows a message box as a form of its own, so its button can be pressed from here.
+        var timer = new System.Windows.Forms.Timer { Interval = 200 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Text == title).ToArray())
+                Controls(form).OfType<Button>().FirstOrDefault(b => b.Text == button)?.PerformClick();
+        };
+        static IEnumerable<Control> Controls(Control root) => root.Controls.Cast<Control>().SelectMany(c => Controls(c).Prepend(c));
+        timer.Start();
+        return timer;
+    }
+
+    static T Step<T>(Func<Task<T>> work)
+    {
+        var task = Task.Run(work);
+        Assert.True(StartTests.Pump(() => task.IsCompleted, 30_000));
+        return task.Result;
+    }
+
+    /// <summary>Shows the host and joins it from a raw client as signed-in staff; the customer answers.</summary>
+    (Peer Peer, List<Packet> Replies) Join(MainForm host, DialogResult answer)
+    {
+        host.Show();
+        var (id, pin) = (StartTests.Find<TextBox>(host, "OwnId"), StartTests.Find<TextBox>(host, "OwnPassword"));
+        Assert.True(StartTests.Pump(() => pin.Text.Length == 4));
+        using var click = Answer("Heh Süper · Bağlantı isteği", answer.ToString());
+        var (ownId, ownPin) = (id.Text, pin.Text);
+        return Step(async () =>
+        {
+            using var api = new StaffApiClient(server.Url);
+            await api.Login(new StaffCredentials("admin", "1"));
+            var socket = new ClientWebSocket();
+            await socket.ConnectAsync(new Uri(server.Url), CancellationToken.None);
+            var peer = new Peer(socket);
+            await peer.Send(new("join", ownId, ownPin, "Test", Action: "frames-v1", Token: api.Token));
+            return (peer, new List<Packet> { await Next(peer), await Next(peer) });
+        });
+    }
+
+    static async Task<string> NextClipboardChange(Peer peer)
+    {
+        while (true) if (await Next(peer) is { Type: "assist-result", Action: "clipboard-change" } packet) return packet.Data!;
     }
 
     static async Task<Packet> Next(Peer peer)
