@@ -481,7 +481,7 @@ public sealed partial class MainForm : Form
         {
             // After a reconnect the window stays; closing it now ends the new session.
             if (viewerScope?.closedHandler is { } previous) open.FormClosed -= previous;
-            open.SetControl(p.Control);
+            open.Reconnected(p.Control);
         }
         else
         {

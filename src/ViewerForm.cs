@@ -970,6 +970,16 @@ sealed class ViewerForm : Form, IMessageFilter
     }
 
     /// <summary>
+    /// A reconnect reaches a new session whose host watches no clipboard yet, so polling starts
+    /// over and, with sync wanted, the watch request goes out again.
+    /// </summary>
+    internal void Reconnected(bool value)
+    {
+        outgoingClipboard.Stop();
+        SetControl(value);
+    }
+
+    /// <summary>
     /// Clipboard sync depends on control, so it is re-evaluated, and a queued move is dropped.
     /// </summary>
     internal void SetControl(bool value)

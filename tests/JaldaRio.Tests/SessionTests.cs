@@ -75,22 +75,33 @@ public class SessionTests(StubServer server) : IClassFixture<StubServer>
     public void ClosingTheViewerSavesTheServiceReportDraft() => Ui.Run(() =>
     {
         using var host = new MainForm(false, false, server.Url);
-        host.Show();
-        var (id, pin) = (StartTests.Find<TextBox>(host, "OwnId"), StartTests.Find<TextBox>(host, "OwnPassword"));
-        Assert.True(StartTests.Pump(() => pin.Text.Length == 4));
         using var approve = Answer("Heh Süper · Bağlantı isteği", "Yes");
         using var noNote = Answer("Bağlantıyı kapat", "Notsuz kapat");
         using var support = new MainForm(true, false, server.Url, requireOwnStorage: true);
-        support.Show();
-        Assert.True(support.PasteInviteText(new ConnectionInvite(id.Text, pin.Text).Text, true));
-        ViewerForm? viewer = null;
-        Assert.True(StartTests.Pump(() => (viewer = StaffTests.Field<ViewerForm?>(support, "viewer")) is { ReceivedFrameCount: > 0 }, 30_000));
+        var viewer = Connect(host, support);
+        var id = StartTests.Find<TextBox>(host, "OwnId").Text;
         var drafts = ServiceReport.DirectoryFor(null);
-        bool Saved() => Directory.Exists(drafts) && Directory.GetFiles(drafts, "*.json").Any(f => JsonSerializer.Deserialize<ServiceReport>(File.ReadAllText(f))!.DeviceId == id.Text);
-        Assert.False(Saved());
-        viewer!.Close();
-        Assert.True(StartTests.Pump(() => viewer.IsDisposed && Saved()));
+        int Saved() => Directory.Exists(drafts) ? Directory.GetFiles(drafts, "*.json").Count(f => JsonSerializer.Deserialize<ServiceReport>(File.ReadAllText(f))!.DeviceId == id) : 0;
+        var before = Saved();
+        viewer.Close();
+        Assert.True(StartTests.Pump(() => viewer.IsDisposed && Saved() > before));
         Assert.False(StaffTests.Field<bool>(support, "approved"));
+    });
+
+    /// <summary>After a dropped connection the viewer asks the new session's host again to watch its clipboard.</summary>
+    [Fact]
+    public void AReconnectedViewerWatchesTheHostClipboardAgain() => Ui.Run(() =>
+    {
+        using var host = new MainForm(false, false, server.Url);
+        using var approve = Answer("Heh Süper · Bağlantı isteği", "Yes");
+        using var support = new MainForm(true, false, server.Url, requireOwnStorage: true);
+        var viewer = Connect(host, support);
+        var watchers = StaffTests.Field<Dictionary<string, bool>>(host, "clipboardWatchers");
+        Assert.True(StartTests.Pump(() => watchers.Values.SequenceEqual([true])));
+        var before = watchers.Keys.Single();
+        StaffTests.Field<Peer>(support, "peer").Dispose();
+        Assert.True(StartTests.Pump(() => watchers.Count == 1 && watchers.Single() is { Value: true } watcher && watcher.Key != before, 30_000));
+        Assert.Same(viewer, StaffTests.Field<ViewerForm?>(support, "viewer"));
     });
 
     /// <summary>After a refresh the highlighted process is still the current row, so the stop names it.</summary>
@@ -152,6 +163,19 @@ public class SessionTests(StubServer server) : IClassFixture<StubServer>
             await peer.Send(new("join", ownId, ownPin, "Test", Action: "frames-v1", Token: api.Token));
             return (peer, new List<Packet> { await Next(peer), await Next(peer) });
         });
+    }
+
+    /// <summary>Shows the host and has the support form join it by its invite, until frames arrive.</summary>
+    static ViewerForm Connect(MainForm host, MainForm support)
+    {
+        host.Show();
+        var (id, pin) = (StartTests.Find<TextBox>(host, "OwnId"), StartTests.Find<TextBox>(host, "OwnPassword"));
+        Assert.True(StartTests.Pump(() => pin.Text.Length == 4));
+        support.Show();
+        Assert.True(support.PasteInviteText(new ConnectionInvite(id.Text, pin.Text).Text, true));
+        ViewerForm? viewer = null;
+        Assert.True(StartTests.Pump(() => (viewer = StaffTests.Field<ViewerForm?>(support, "viewer")) is { ReceivedFrameCount: > 0 }, 30_000));
+        return viewer!;
     }
 
     static async Task<string> NextClipboardChange(Peer peer)
