@@ -148,11 +148,8 @@ public class SessionTests(StubServer server) : IClassFixture<StubServer>
     /// <summary>Shows the host and joins it from a raw client as signed-in staff; the customer answers.</summary>
     (Peer Peer, List<Packet> Replies) Join(MainForm host, DialogResult answer)
     {
-        host.Show();
-        var (id, pin) = (StartTests.Find<TextBox>(host, "OwnId"), StartTests.Find<TextBox>(host, "OwnPassword"));
-        Assert.True(StartTests.Pump(() => pin.Text.Length == 4));
+        var (ownId, ownPin) = ShowHost(host);
         using var click = Answer("Heh Süper · Bağlantı isteği", answer.ToString());
-        var (ownId, ownPin) = (id.Text, pin.Text);
         return Step(async () =>
         {
             using var api = new StaffApiClient(server.Url);
@@ -165,14 +162,21 @@ public class SessionTests(StubServer server) : IClassFixture<StubServer>
         });
     }
 
-    /// <summary>Shows the host and has the support form join it by its invite, until frames arrive.</summary>
-    static ViewerForm Connect(MainForm host, MainForm support)
+    /// <summary>Shows the host until it has its ID and PIN.</summary>
+    static (string Id, string Pin) ShowHost(MainForm host)
     {
         host.Show();
         var (id, pin) = (StartTests.Find<TextBox>(host, "OwnId"), StartTests.Find<TextBox>(host, "OwnPassword"));
         Assert.True(StartTests.Pump(() => pin.Text.Length == 4));
+        return (id.Text, pin.Text);
+    }
+
+    /// <summary>Shows the host and has the support form join it by its invite, until frames arrive.</summary>
+    static ViewerForm Connect(MainForm host, MainForm support)
+    {
+        var (id, pin) = ShowHost(host);
         support.Show();
-        Assert.True(support.PasteInviteText(new ConnectionInvite(id.Text, pin.Text).Text, true));
+        Assert.True(support.PasteInviteText(new ConnectionInvite(id, pin).Text, true));
         ViewerForm? viewer = null;
         Assert.True(StartTests.Pump(() => (viewer = StaffTests.Field<ViewerForm?>(support, "viewer")) is { ReceivedFrameCount: > 0 }, 30_000));
         return viewer!;
