@@ -291,11 +291,13 @@ public static class UpdateUi
             }
             report?.Invoke(r.Manifest.Version + " yükleniyor…");
             // The package is first copied into the target's folder so the last step is a
-            // same-folder move. The old file is kept as .previous, and the catch block copies it
-            // back if the move fails.
-            backup = target + ".previous"; string staging = target + ".updating";
+            // same-folder move, and that copy is verified again, since the package may have
+            // changed during the wait. The old file is kept as .previous, and only once that copy
+            // is whole does the catch block copy it back if the move fails.
+            string staging = target + ".updating";
             File.Copy(r.Package, staging, true);
-            File.Copy(target, backup, true);
+            ReleaseSecurity.VerifyFile(staging, r.Manifest).GetAwaiter().GetResult();
+            File.Copy(target, target + ".previous", true); backup = target + ".previous";
             File.Move(staging, target, true);
             Record(r.Manifest.Component, "Kuruldu: " + r.Manifest.Version);
             // Restarts only when requested: through the service in service mode, otherwise by
@@ -305,8 +307,8 @@ public static class UpdateUi
         }
         catch (Exception ex)
         {
-            // Rolls back only when a backup exists. Errors during rollback are swallowed so that
-            // the original exception is the one returned.
+            // Rolls back only when this update made a backup. Errors during rollback are swallowed
+            // so that the original exception is the one returned.
             if (target is not null && backup is not null && File.Exists(backup))
                 try { File.Copy(backup, target, true); } catch { }
             if (wasRunning) try { RunSc("start"); } catch { }

@@ -91,6 +91,34 @@ public class UpdateTests(ReleaseServer server) : IClassFixture<ReleaseServer>
         Assert.Equal(refusal is null, File.Exists(target + ".previous"));
     }
 
+    /// <summary>
+    /// A package changed after the helper verified it, while it waits for the program to close, is
+    /// not installed, and a backup left by an earlier update does not replace the intact target.
+    /// </summary>
+    [Fact]
+    public void HelperKeepsTheTargetWhenThePackageChangesDuringTheWait()
+    {
+        var folder = Temp("JaldaRio.exe", "package.exe");
+        string target = Path.Combine(folder, "JaldaRio.exe"), package = Path.Combine(folder, "package.exe"), request = Path.Combine(folder, "update.json");
+        File.AppendAllText(package, "newer");
+        var manifest = server.Publish(Release(1), package);
+        File.WriteAllText(target + ".previous", "older");
+        var installed = File.ReadAllBytes(target);
+        // The access time, set back here, moves on when the helper reads the package to verify it.
+        var unread = new DateTime(2000, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        File.SetLastAccessTimeUtc(package, unread);
+        using var old = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false })!;
+        File.WriteAllText(request, JsonSerializer.Serialize(new { Target = target, Package = package, Manifest = manifest, Pid = old.Id, Service = false, Restart = false }));
+        var helper = Task.Run(() => Client.Run("--apply-update", request));
+        Assert.True(SpinWait.SpinUntil(() => File.GetLastAccessTimeUtc(package) != unread, 60_000));
+        File.WriteAllBytes(package + ".changed", [.. File.ReadAllBytes(package), .. "changed"u8.ToArray()]);
+        File.Replace(package + ".changed", package, null);
+        old.Kill();
+        Assert.Equal(1, helper.Result.Code);
+        Assert.Equal(installed, File.ReadAllBytes(target));
+        Assert.StartsWith("System.IO.InvalidDataException: Güncelleme dosyasının boyutu", File.ReadAllText(Path.Combine(folder, "update-error.txt")));
+    }
+
     [Theory]
     [InlineData("signed", null)]
     [InlineData("signature", "Güncellemenin dijital imzası doğrulanamadı.")]
