@@ -99,6 +99,8 @@ sealed class ViewerForm : Form, IMessageFilter
     /// </summary>
     private readonly Stopwatch pingWatch = new();
     private readonly ToolStripMenuItem clipboardMenu = new("Ortak pano (metin)") { Enabled = false, Checked = true, CheckOnClick = true };
+    /// <summary>Usable only while this viewer has control; SetControl keeps it in step.</summary>
+    private readonly ToolStripButton sas = new() { Text = "Ctrl+Alt+Del" };
     private readonly System.Windows.Forms.Timer outgoingClipboard = new() { Interval = 125 };
     /// <summary>
     /// Lets only one clipboard send run at a time across timer ticks, paste keys and the menu
@@ -176,7 +178,7 @@ sealed class ViewerForm : Form, IMessageFilter
         var files = new ToolStripDropDownButton("Dosyalar");
         toolbar.Items.Add(files);
         var sendMenu = new ToolStripMenuItem("Dosya gönder") { Enabled = !browserHost || webPilotV2 };
-        sendMenu.Click += async (_, _) => { if (!browserHost && receiveFile is not null) await receiveFile(); else await sendFile(); };
+        sendMenu.Click += async (_, _) => await sendFile();
         files.DropDownItems.Add(sendMenu);
         var receive = new ToolStripMenuItem("Dosya al") { Enabled = !browserHost && receiveFile is not null };
         receive.Click += async (_, _) => { if (receiveFile is not null) await receiveFile(); };
@@ -278,7 +280,7 @@ sealed class ViewerForm : Form, IMessageFilter
             if (sendingMove || pendingMove is not { } move) return;
             pendingMove = null;
             sendingMove = true;
-            try { await send(move); } finally { sendingMove = false; }
+            try { await send(move); } catch { } finally { sendingMove = false; }
         };
         moveTimer.Start();
         // Wheel deltas are sent raw in the Button field, with no coalescing.
@@ -818,7 +820,7 @@ sealed class ViewerForm : Form, IMessageFilter
             tasks = new RemoteTasksForm(async (action, data, offset) => await send(new Packet("assist", Action: action, Data: data, Offset: offset)), control);
             tasks.Show(this);
         });
-        var sas = new ToolStripButton { Text = "Ctrl+Alt+Del", Enabled = control };
+        sas.Enabled = control;
         sas.Click += async (_, _) =>
         {
             // Ctrl+Alt+Del is sent only when the remote reports its Windows service.
@@ -980,12 +982,13 @@ sealed class ViewerForm : Form, IMessageFilter
     }
 
     /// <summary>
-    /// Clipboard sync depends on control, so it is re-evaluated, and a queued move is dropped.
+    /// Clipboard sync and the Ctrl+Alt+Del button depend on control, so they follow it, and a
+    /// queued move is dropped.
     /// </summary>
     internal void SetControl(bool value)
     {
         pendingMove = null;
-        control = value;
+        control = sas.Enabled = value;
         RefreshClipboardSync();
         Text = "Heh Süper · " + (value ? "Fare/klavye kontrolü sizde" : "İzleme modu");
     }

@@ -104,6 +104,41 @@ public class SessionTests(StubServer server) : IClassFixture<StubServer>
         Assert.Same(viewer, StaffTests.Field<ViewerForm?>(support, "viewer"));
     });
 
+    /// <summary>The viewer's "Dosya gönder" asks which files to send, and does not open the transfer window.</summary>
+    [Fact]
+    public void TheViewersSendFileItemAsksForFilesToSend() => Ui.Run(() =>
+    {
+        using var host = new MainForm(false, false, server.Url);
+        using var approve = Answer("Heh Süper · Bağlantı isteği", "Yes");
+        using var support = new MainForm(true, false, server.Url, requireOwnStorage: true);
+        var viewer = Connect(host, support);
+        string? opened = null;
+        using var close = new System.Windows.Forms.Timer { Interval = 200 };
+        close.Tick += (_, _) =>
+        {
+            foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Text is "Gönderilecek dosyaları seçin" or "Dosya aktarımı").ToArray()) { opened = form.Text; form.Close(); }
+        };
+        close.Start();
+        viewer.BeginInvoke(() => Item(viewer, "Dosya gönder").PerformClick());
+        Assert.True(StartTests.Pump(() => opened is not null));
+        Assert.Equal("Gönderilecek dosyaları seçin", opened);
+    });
+
+    /// <summary>Control that the customer grants during a view-only session makes Ctrl+Alt+Del usable.</summary>
+    [Fact]
+    public void ControlGrantedLaterEnablesCtrlAltDel() => Ui.Run(() =>
+    {
+        using var host = new MainForm(false, false, server.Url);
+        using var viewOnly = Answer("Heh Süper · Bağlantı isteği", "No");
+        using var support = new MainForm(true, false, server.Url, requireOwnStorage: true);
+        var viewer = Connect(host, support);
+        var sas = Item(viewer, "Ctrl+Alt+Del");
+        Assert.False(sas.Enabled);
+        using var grant = Answer("Kontrol isteği", "Yes");
+        Item(viewer, "Kontrol iste").PerformClick();
+        Assert.True(StartTests.Pump(() => sas.Enabled));
+    });
+
     /// <summary>After a refresh the highlighted process is still the current row, so the stop names it.</summary>
     [Fact]
     public void ProcessStopActsOnTheProcessChosenBeforeARefresh() => Ui.Run(() =>
@@ -131,12 +166,17 @@ public class SessionTests(StubServer server) : IClassFixture<StubServer>
         timer.Tick += (_, _) =>
         {
             foreach (var form in Application.OpenForms.Cast<Form>().Where(f => f.Text == title).ToArray())
-                Controls(form).OfType<Button>().FirstOrDefault(b => b.Text == button)?.PerformClick();
+                Descendants(form).OfType<Button>().FirstOrDefault(b => b.Text == button)?.PerformClick();
         };
-        static IEnumerable<Control> Controls(Control root) => root.Controls.Cast<Control>().SelectMany(c => Controls(c).Prepend(c));
         timer.Start();
         return timer;
     }
+
+    /// <summary>The toolbar item of the window with the given text.</summary>
+    static ToolStripItem Item(Control root, string text) =>
+        Descendants(root).OfType<ToolStrip>().SelectMany(t => t.Items.Cast<ToolStripItem>().SelectMany(i => i is ToolStripDropDownItem d ? d.DropDownItems.Cast<ToolStripItem>().Prepend(i) : [i])).First(i => i.Text == text);
+
+    static IEnumerable<Control> Descendants(Control root) => root.Controls.Cast<Control>().SelectMany(c => Descendants(c).Prepend(c));
 
     static T Step<T>(Func<Task<T>> work)
     {
