@@ -158,9 +158,10 @@ public sealed partial class MainForm : Form
         if (agentMutex is null)
         {
             // A per-user named mutex in the Local namespace allows one agent per user session. If
-            // it already exists, the handle is dropped and enabling stops.
+            // it already exists, the handle is dropped and enabling stops, declining a waiting
+            // request.
             agentMutex = new Mutex(true, "Local\\EvroNixRemoteAgent-" + Environment.UserName, out var created);
-            if (!created) { agentMutex.Dispose(); agentMutex = null; MessageBox.Show(AccessDialogOwner, "Sürekli erişim ajanı zaten çalışıyor."); return; }
+            if (!created) { agentMutex.Dispose(); agentMutex = null; persistenceEnabled?.TrySetResult(false); MessageBox.Show(AccessDialogOwner, "Sürekli erişim ajanı zaten çalışıyor."); return; }
         }
         // The current session ends before restarting. The password is zero-padded to four digits
         // (7 becomes "0007", range 0000–9999) and exists only for the duration of Start.

@@ -116,9 +116,10 @@ internal sealed class ScreenshotCanvas : Control
     public ScreenshotCanvas(ScreenshotDocument document, bool partial) { Document = document; Tool = partial ? ScreenshotTool.Select : ScreenshotTool.Arrow; Dock = DockStyle.Fill; DoubleBuffered = true; BackColor = Color.FromArgb(32, 39, 45); Cursor = Cursors.Cross; ResizeRedraw = true; }
     /// <summary>
     /// Reverses the ImageArea mapping, e.g. with the example above, control point (512, 312)
-    /// becomes (500·2, 250·2) = (1000, 500); clamping pins drags past an edge to the border pixel.
+    /// becomes (500·2, 250·2) = (1000, 500); clamping pins drags past an edge to that edge, so a
+    /// crop to it keeps the last column or row.
     /// </summary>
-    Point Pixel(Point point) { var area = ImageArea; return new Point(Math.Clamp((int)((point.X - area.X) * (double)Document.Image.Width / area.Width), 0, Document.Image.Width - 1), Math.Clamp((int)((point.Y - area.Y) * (double)Document.Image.Height / area.Height), 0, Document.Image.Height - 1)); }
+    Point Pixel(Point point) { var area = ImageArea; return new Point(Math.Clamp((int)((point.X - area.X) * (double)Document.Image.Width / area.Width), 0, Document.Image.Width), Math.Clamp((int)((point.Y - area.Y) * (double)Document.Image.Height / area.Height), 0, Document.Image.Height)); }
     protected override void OnPaint(PaintEventArgs e)
     {
         base.OnPaint(e); var area = ImageArea;
@@ -143,8 +144,9 @@ internal sealed class ScreenshotCanvas : Control
         // adds no mark.
         if (Tool == ScreenshotTool.Text)
         {
+            using var font = new Font("Segoe UI", 12);
             using var prompt = new Form { Text = "Metin ekle", Size = new Size(440, 230), StartPosition = FormStartPosition.CenterParent, MinimizeBox = false, MaximizeBox = false };
-            var text = new TextBox { Multiline = true, Dock = DockStyle.Fill, Font = new Font("Segoe UI", 12) };
+            var text = new TextBox { Multiline = true, Dock = DockStyle.Fill, Font = font };
             var ok = new Button { Text = "Ekle", Dock = DockStyle.Bottom, Height = 38, DialogResult = DialogResult.OK };
             prompt.Controls.Add(text); prompt.Controls.Add(ok); prompt.AcceptButton = ok;
             if (prompt.ShowDialog(FindForm()) == DialogResult.OK && !string.IsNullOrWhiteSpace(text.Text)) Document.Marks.Add(new(Tool, origin, origin, MarkColor, MarkWidth, text.Text, TextSize));

@@ -57,8 +57,8 @@ internal sealed class ServiceReportForm : Form {
         buttons.Controls.AddRange([pdf, customer, save]);
         layout.Controls.Add(buttons);
         Controls.Add(layout);
-        // If saving throws, the exception is swallowed and the callback is skipped. Closing still
-        // goes ahead.
-        FormClosing += (_, _) => { try { report = Value; report.SaveDraft(); saved?.Invoke(report); } catch { } };
+        // If saving throws, the error is shown and the callback still gets the edited report.
+        // Closing goes ahead.
+        FormClosing += (_, _) => { try { report = Value; report.SaveDraft(); } catch (Exception ex) { MessageBox.Show(this, ex.Message); } saved?.Invoke(report); };
     }
 }
