@@ -1,6 +1,6 @@
 /*
  * Connects the main window's buttons, timers and form events to async handlers on the owning form,
- * which is reached through afs, and keeps the state each handler needs in small scope classes.
+ * which is reached through the field form, and keeps the state each handler needs in small scope classes.
  * OpeningScope fits the opening layout and stores the resulting minimum size so it can be applied
  * again later. When the window is shown, it either checks the owner of a service identity or
  * starts connecting, with one delayed retry. SessionScope ties certificate checks and viewer
@@ -18,86 +18,86 @@ namespace JaldaRio;
 
 public sealed partial class MainForm : Form
 {
-    private sealed partial class bh
+    private sealed partial class ActionHandlers
     {
         /// <summary>
-        /// In support-only mode the target is not validated and afs starts directly; otherwise a
-        /// customer connection is built from the form's fields.
+        /// In support-only mode the target is not validated and the form starts directly; otherwise
+        /// a customer connection is built from the form's fields.
         /// </summary>
         internal async void OnConnectClick(object sender, EventArgs e)
         {
             if (this.supportOnly)
             {
-                await this.afs.Start(false, false);
+                await this.form.Start(false, false);
             }
-            else if (this.afs.ValidTarget())
+            else if (this.form.ValidTarget())
             {
                 // Target and server text are trimmed, but the password is passed unchanged, so any
                 // leading or trailing spaces in it are kept.
-                Program.OpenQuickConnection(new CustomerConnection(((Control)this.afs.target).Text.Trim(), ((Control)this.afs.server).Text.Trim(), ((Control)this.afs.password).Text, null, null));
+                Program.OpenQuickConnection(new CustomerConnection(this.form.target.Text.Trim(), this.form.server.Text.Trim(), this.form.password.Text));
             }
         }
 
         internal async void OnChooseFileClick(object sender, EventArgs e)
         {
-            await this.afs.ChooseFile();
+            await this.form.ChooseFile();
         }
 
         internal async void OnCancelFilesClick(object sender, EventArgs e)
         {
-            await this.afs.CancelFiles();
+            await this.form.CancelFiles();
         }
 
         internal async void OnKickClick(object sender, EventArgs e)
         {
             // Nothing is sent unless the form is hosting and the selected participant is a Person;
             // a null selection or any other type is ignored.
-            if (this.afs.hosting && this.afs.participants.SelectedItem is Person person)
+            if (this.form.hosting && this.form.participants.SelectedItem is Person person)
             {
                 // Only the kind and the person's Id are set; every other packet field is left
                 // null, zero or false.
-                await this.afs.SendInput(new Packet("kick", person.Id, null, null, false, null, 0.0, 0.0, 0, null, null, 0L, 0L, null, null, null, false, default(long?), null, null, null, null, null, null, null, null));
+                await this.form.SendInput(new Packet("kick", person.Id));
             }
         }
 
-        internal async void OnCaptureClick(object sender, EventArgs e)
+        internal async void OnCaptureTick(object sender, EventArgs e)
         {
-            await this.afs.CaptureFrame();
+            await this.form.CaptureFrame();
         }
 
         internal async void OnHeartbeatTick(object sender, EventArgs e)
         {
-            await this.afs.SendHeartbeat();
+            await this.form.SendHeartbeat();
         }
 
         internal async void OnReceiveFileClick(object sender, EventArgs e)
         {
-            await this.afs.ReceiveFile();
+            await this.form.ReceiveFile();
         }
 
         internal async void OnStartClick(object sender, EventArgs e)
         {
-            await this.afs.Start(false, false);
+            await this.form.Start(false, false);
         }
 
         internal async void OnRetryClick(object sender, EventArgs e)
         {
             // With a DeviceSettings service identity, a retry only checks the owner again and
             // never starts a session.
-            if (this.afs.serviceIdentity is DeviceSettings d)
+            if (this.form.serviceIdentity is DeviceSettings d)
             {
-                await this.afs.CheckOwnerOnline(d);
+                await this.form.CheckOwnerOnline(d);
                 return;
             }
-            this.afs.restartedSession = null;
-            if (this.afs.session != null)
+            this.form.restartedSession = null;
+            if (this.form.session != null)
             {
-                this.afs.End(false);
+                this.form.End(false);
             }
             // Clearing paused matters because the retry logic in ConnectOnShown treats a paused
             // form as stopped.
-            this.afs.paused = false;
-            await this.afs.Start(true, false);
+            this.form.paused = false;
+            await this.form.Start(true, false);
         }
     }
 
@@ -108,7 +108,7 @@ public sealed partial class MainForm : Form
 
         public Size openingMinimum;
 
-        public MainForm.bh actions;
+        public ActionHandlers actions;
 
         /// <summary>
         /// Only one object is disposed per call: advancedSettings if it exists, otherwise the
@@ -116,9 +116,9 @@ public sealed partial class MainForm : Form
         /// </summary>
         internal void DisposeSettings(object sender, EventArgs e)
         {
-            if (this.actions.afs.advancedSettings != null)
+            if (this.actions.form.advancedSettings != null)
             {
-                this.actions.afs.advancedSettings.Dispose();
+                this.actions.form.advancedSettings.Dispose();
             }
             else
             {
@@ -129,76 +129,76 @@ public sealed partial class MainForm : Form
         internal async void CheckForUpdates(object sender, EventArgs e)
         {
             // The panel's form is used as the owner when the panel is attached to one; otherwise
-            // afs is used.
-            await UpdateUi.Check(options.FindForm() ?? actions.afs, actions.afs.server.Text, "client", Program.ExitForUpdate, ServerTrust.Validate, false, Program.ServiceAgent);
+            // the form is used.
+            await UpdateUi.Check(options.FindForm() ?? actions.form, actions.form.server.Text, "client", Program.ExitForUpdate, ServerTrust.Validate, false, Program.ServiceAgent);
         }
 
         internal void ShowAdvanced(object sender, EventArgs e)
         {
-            this.actions.afs.ShowAdvancedSettings(this.options);
+            this.actions.form.ShowAdvancedSettings(this.options);
         }
 
         internal void FitOpening(object sender, EventArgs e)
         {
-            this.actions.afs.FitOpeningLayout(this.root, true);
+            this.actions.form.FitOpeningLayout(this.root, true);
             // The minimum size is stored after fitting so RestoreMinimum can reapply the opening
             // layout's limit later.
-            this.openingMinimum = this.actions.afs.MinimumSize;
+            this.openingMinimum = this.actions.form.MinimumSize;
         }
 
         internal void RestoreMinimum(object sender, EventArgs e)
         {
             // Does nothing until a size has been stored, and only while the window is visible and
             // in the normal state.
-            if (!this.actions.afs.Visible || this.openingMinimum.IsEmpty || this.actions.afs.WindowState != FormWindowState.Normal)
+            if (!this.actions.form.Visible || this.openingMinimum.IsEmpty || this.actions.form.WindowState != FormWindowState.Normal)
             {
                 return;
             }
             // While session tools are shown, the stored opening minimum would be wrong, so the
             // layout is fitted again with false instead.
-            if (this.actions.afs.sessionTools.Visible)
+            if (this.actions.form.sessionTools.Visible)
             {
-                this.actions.afs.FitOpeningLayout(this.root, false);
+                this.actions.form.FitOpeningLayout(this.root, false);
                 return;
             }
-            this.actions.afs.MinimumSize = this.openingMinimum;
+            this.actions.form.MinimumSize = this.openingMinimum;
         }
 
         internal async void ConnectOnShown(object sender, EventArgs e)
         {
-            if (this.actions.afs.serviceIdentity is DeviceSettings d)
+            if (this.actions.form.serviceIdentity is DeviceSettings d)
             {
-                ((Control)this.root).Enabled = true;
-                await this.actions.afs.CheckOwnerOnline(d);
+                this.root.Enabled = true;
+                await this.actions.form.CheckOwnerOnline(d);
             }
             else
             {
                 if (this.actions.agent)
                 {
-                    this.actions.afs.Hide();
+                    this.actions.form.Hide();
                 }
                 // The reconnect timer runs only when there is a device or a transient identity.
-                if (this.actions.afs.device != null || this.actions.afs.transientIdentity != null)
+                if (this.actions.form.device != null || this.actions.form.transientIdentity != null)
                 {
-                    this.actions.afs.reconnect.Start();
+                    this.actions.form.reconnect.Start();
                 }
-                if (this.actions.afs.session == null)
+                if (this.actions.form.session == null)
                 {
-                    this.actions.afs.status.Text = "Güvenli bağlantı hazırlanıyor, lütfen bekleyin…";
-                    await this.actions.afs.Start(true, true);
+                    this.actions.form.status.Text = "Güvenli bağlantı hazırlanıyor, lütfen bekleyin…";
+                    await this.actions.form.Start(true, true);
                     // A second attempt is made only if the first left no session, registration
                     // never succeeded, and loading the identity did not fail.
-                    if (!this.actions.afs.IsDisposed && !this.actions.afs.exiting && !this.actions.afs.paused && !this.actions.afs.everRegistered && this.actions.afs.session == null && !this.actions.afs.identityLoadFailed)
+                    if (!this.actions.form.IsDisposed && !this.actions.form.exiting && !this.actions.form.paused && !this.actions.form.everRegistered && this.actions.form.session == null && !this.actions.form.identityLoadFailed)
                     {
-                        this.actions.afs.status.Text = "Sunucu bağlantısı yeniden deneniyor…";
+                        this.actions.form.status.Text = "Sunucu bağlantısı yeniden deneniyor…";
                         await Task.Delay(1500);
                         // These checks are repeated after the 1500 ms wait because the form may
                         // have been closed, exited or paused in the meantime. For example, if the
                         // first Start fails, there is one more attempt after about 1.5 s and no
                         // further retries from here.
-                        if (!this.actions.afs.IsDisposed && !this.actions.afs.exiting && !this.actions.afs.paused && this.actions.afs.session == null)
+                        if (!this.actions.form.IsDisposed && !this.actions.form.exiting && !this.actions.form.paused && this.actions.form.session == null)
                         {
-                            await this.actions.afs.Start(true, true);
+                            await this.actions.form.Start(true, true);
                         }
                     }
                 }
@@ -214,7 +214,7 @@ public sealed partial class MainForm : Form
 
         public System.Windows.Forms.Timer accountClock;
 
-        public MainForm.OpeningScope opening;
+        public OpeningScope opening;
 
         internal void OnLoginClick(object sender, EventArgs e)
         {
@@ -226,7 +226,7 @@ public sealed partial class MainForm : Form
             }
             else
             {
-                Program.OpenLogin(this.opening.actions.afs, this.opening.actions.afs.server.Text);
+                Program.OpenLogin(this.opening.actions.form, this.opening.actions.form.server.Text);
             }
         }
 
@@ -248,7 +248,7 @@ public sealed partial class MainForm : Form
             // The status text is copied only while main exists and has not been disposed.
             if (this.main != null && !this.main.IsDisposed)
             {
-                ((ToolStripItem)this.main.outgoingStatus).Text = ((Control)this.form.status).Text;
+                this.main.outgoingStatus.Text = this.form.status.Text;
             }
         }
     }
@@ -259,7 +259,7 @@ public sealed partial class MainForm : Form
 
         public MainForm form;
 
-        public System.Threading.CancellationTokenSource lifetime;
+        public CancellationTokenSource lifetime;
 
         public FormClosedEventHandler closedHandler;
 
@@ -274,7 +274,7 @@ public sealed partial class MainForm : Form
         {
             // This is a reference comparison: a viewer from an older session closing will not end
             // a newer session.
-            if ((object)this.form.session == (object)this.lifetime)
+            if (this.form.session == this.lifetime)
             {
                 this.form.End(true);
             }
@@ -289,13 +289,13 @@ public sealed partial class MainForm : Form
 
         public bool asking;
 
-        public MainForm.SessionScope sessionScope;
+        public SessionScope sessionScope;
 
         internal async void OnViewerClosing(object sender, FormClosingEventArgs evt)
         {
             // Only user-initiated closes of the current viewer are intercepted, and only outside
             // CheckMode and before the close has been allowed.
-            if ((!Program.CheckMode && (object)this.sessionScope.form.viewer == (object)this.openedViewer) && !this.allowClose && evt.CloseReason == CloseReason.UserClosing)
+            if (!Program.CheckMode && this.sessionScope.form.viewer == this.openedViewer && !this.allowClose && evt.CloseReason == CloseReason.UserClosing)
             {
                 // Cancel must be set before the first await, because the closing event reads it as
                 // soon as the handler yields.
@@ -312,7 +312,7 @@ public sealed partial class MainForm : Form
                     using EndSessionDialog dialog = new EndSessionDialog();
                     // The viewer is checked again after the modal dialog, since it may have been
                     // replaced while the dialog was open.
-                    if (dialog.ShowDialog(this.openedViewer) != DialogResult.OK || (object)this.sessionScope.form.viewer != (object)this.openedViewer)
+                    if (dialog.ShowDialog(this.openedViewer) != DialogResult.OK || this.sessionScope.form.viewer != this.openedViewer)
                     {
                         return;
                     }
@@ -325,15 +325,15 @@ public sealed partial class MainForm : Form
                     // Setting allowClose lets the posted Close pass the guard at the top of this
                     // handler.
                     this.allowClose = true;
-                    if (!((Control)this.openedViewer).IsDisposed)
+                    if (!this.openedViewer.IsDisposed)
                     {
-                        ((Control)this.openedViewer).BeginInvoke(new System.Action(((Form)this.openedViewer).Close));
+                        this.openedViewer.BeginInvoke(this.openedViewer.Close);
                     }
                 }
                 catch (Exception ex)
                 {
                     // If the send fails, allowClose stays false and the viewer stays open.
-                    if (!((Control)this.openedViewer).IsDisposed)
+                    if (!this.openedViewer.IsDisposed)
                     {
                         MessageBox.Show(this.openedViewer, "Not gönderilemedi: " + ex.Message);
                     }

@@ -2,9 +2,10 @@
  * Builds the window and holds its state. A customer home shows this computer's own ID and PIN
  * beside the outgoing connection card, with staff login and a separate advanced settings dialog;
  * a staff (support-only) window shows only the outgoing card. Session tools appear while a
- * session is approved. The closure classes of MainForm.3.cs reach the window through bh.afs and
- * are wired here. Also reads the device identity saved for the server, pastes invites, keeps the
- * account caption current and minimizes the window while the screen is shared.
+ * session is approved. The handler classes of MainForm.Handlers.cs reach the window through
+ * ActionHandlers.form and are wired here. Also reads the device identity saved for the server,
+ * pastes invites, keeps the account caption current and minimizes the window while the screen is
+ * shared.
  */
 using System.Diagnostics;
 using System.Runtime.InteropServices;
@@ -16,9 +17,9 @@ namespace JaldaRio;
 
 public sealed partial class MainForm : Form
 {
-    private sealed partial class bh
+    private sealed partial class ActionHandlers
     {
-        internal MainForm afs = null!;
+        internal MainForm form = null!;
         internal bool supportOnly, agent;
     }
 
@@ -26,7 +27,7 @@ public sealed partial class MainForm : Form
     private const string PanelTransfer = "panel";
     private readonly bool supportOnly, layoutCheck, allowFree, autoConnect, visiblePresence, requireOwnStorage;
     private readonly CustomerConnection? quickStart;
-    private readonly bh actions;
+    private readonly ActionHandlers actions;
     private readonly OpeningScope opening;
     private readonly FlowLayoutPanel root = new() { Name = "MainContent", FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new(12) };
     private readonly FlowLayoutPanel sessionTools = new() { AutoSize = true, MaximumSize = new(820, 0), Visible = false, Margin = new(0, 8, 0, 0) };
@@ -83,7 +84,7 @@ public sealed partial class MainForm : Form
     {
         if (supportOnly && !allowFree && !Program.Authenticated) throw new InvalidOperationException("Personel girişi gerekli.");
         (this.supportOnly, this.layoutCheck, this.allowFree, this.quickStart, this.autoConnect, this.visiblePresence, this.requireOwnStorage) = (supportOnly, layoutCheck, allowFree, quickStart, autoConnect, visiblePresence, requireOwnStorage);
-        actions = new bh { afs = this, supportOnly = supportOnly, agent = agent };
+        actions = new ActionHandlers { form = this, supportOnly = supportOnly, agent = agent };
         this.server.Text = quickStart?.Server ?? server ?? ConnectionPreferences.Load() ?? ConnectionPreferences.DefaultServer;
         Text = (supportOnly ? "Heh Süper • Müşteriye bağlan " : "Heh Süper • Uzak Masaüstü ") + Brand.VersionLabel;
         Icon = Brand.CreateIcon(); BackColor = Brand.Background; Font = new Font("Segoe UI", 10F);
@@ -161,7 +162,7 @@ public sealed partial class MainForm : Form
         SetupSessionFeatures(layoutCheck);
         if (quickStart is not null) { target.Text = quickStart.DeviceId; password.Text = quickStart.Password; }
 
-        capture.Tick += actions.OnCaptureClick;
+        capture.Tick += actions.OnCaptureTick;
         heartbeat.Tick += actions.OnHeartbeatTick;
         overlayTimer.Tick += (_, _) => { overlayTimer.Stop(); overlay?.Hide(); };
         Load += opening.FitOpening;
