@@ -797,7 +797,7 @@ static class LayoutCheck
             // URL and nothing for a different port.
             typeof(StaffApiClient).GetMethod("SetSession", System.Reflection.BindingFlags.Instance |
                 System.Reflection.BindingFlags.NonPublic)!.Invoke(api, [new StaffLogin(token, "test-personeli",
-                    DateTime.UtcNow.AddMinutes(5), false, null, null, null)]);
+                    DateTime.UtcNow.AddMinutes(5))]);
             if (!RememberedStaffSession.Save(api) || RememberedStaffSession.Load("ws://localhost:4876/ws")?.Token != token ||
                 RememberedStaffSession.Load("ws://localhost:4878/ws") is not null)
                 throw new IOException("The DPAPI-protected session was not isolated to its server.");
@@ -816,7 +816,7 @@ static class LayoutCheck
         // Describing the session alone must send no clipboard-watch packet. Granting and then
         // revoking control must send exactly changes followed by off, in that order.
         viewer.SetDescription(new SessionDescription([], new ComputerDescription("Test", "Windows", "", 0, []),
-            false, false, false, false, "clipboard-changes-v1", null, false));
+            false, false, Features: "clipboard-changes-v1"));
         if (sent.Any(packet => packet.Action == "clipboard-watch"))
             throw new IOException("View-only sessions must not watch the clipboard.");
         viewer.SetControl(true); viewer.SetControl(false);

@@ -319,8 +319,7 @@ public sealed partial class MainForm : Form
         }
         foreach (var browserPath in resumeDownloads.ToArray())
         {
-            var msg = new Packet("browser-download", null, null, browserPath, false, null, 0, 0, 0, null, Guid.NewGuid().ToString("N"));
-            await SendInput(msg);
+            await SendInput(new Packet("browser-download", Name: browserPath, TransferId: Guid.NewGuid().ToString("N")));
         }
     }
 

@@ -152,7 +152,7 @@ public sealed partial class MainForm : Form
         {
             persistenceEnabled ??= new(TaskCreationOptions.RunContinuationsAsynchronously);
             // The last argument is uptime in whole seconds; 125400 ms, for example, becomes 125.
-            await host.Send(new("enable-persistent", null, null, null, false, null, 0, 0, 0, null, null, 0, 0, null, null, selected.Token, false, Environment.TickCount64 / 1000));
+            await host.Send(new("enable-persistent", Token: selected.Token, UptimeSeconds: Environment.TickCount64 / 1000));
             return;
         }
         if (agentMutex is null)
@@ -184,7 +184,7 @@ public sealed partial class MainForm : Form
         {
             // Telling the peer is best effort. Send failures are swallowed, and FinishRevoke and
             // End(true) always run.
-            if (peer is not null && hosting) await peer.Send(new("revoke", null, null, null, false, null, 0, 0, 0, null, null, 0, 0, null, null, null), session!.Token);
+            if (peer is not null && hosting) await peer.Send(new("revoke"), session!.Token);
         }
         catch (Exception exception) when (exception is IOException or OperationCanceledException or System.Net.WebSockets.WebSocketException) { }
         finally { try { FinishRevoke(); } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Security.SecurityException) { accessStatus.Text = "Erişim duraklatıldı; yerel izin kaydı kaldırılamadı: " + exception.Message; } End(true); }
@@ -220,7 +220,7 @@ public sealed partial class MainForm : Form
     /// </summary>
     private async Task EnableSavedAccess(string recipient)
     {
-        if (persistenceRequestBusy) { if (peer is { } busyHost) await busyHost.Send(new("assist-result", null, null, null, false, "persist-access", 0, 0, 0, recipient, null, 0, 0, "busy", null, null)); return; }
+        if (persistenceRequestBusy) { if (peer is { } busyHost) await busyHost.Send(new("assist-result", Action: "persist-access", To: recipient, Data: "busy")); return; }
         persistenceRequestBusy = true;
         try
         {
@@ -235,11 +235,11 @@ public sealed partial class MainForm : Form
                 // answers "failed".
                 accepted = await pending.Task.WaitAsync(TimeSpan.FromMinutes(2));
             }
-            if (peer is { } host) await host.Send(new("assist-result", null, null, null, false, "persist-access", 0, 0, 0, recipient, null, 0, 0,
-                accepted ? "accepted" : "declined", null, null, false, null, null, device?.DeviceKey));
+            if (peer is { } host) await host.Send(new("assist-result", Action: "persist-access", To: recipient,
+                Data: accepted ? "accepted" : "declined", DeviceKey: device?.DeviceKey));
         }
         catch (Exception exception) when (exception is IOException or OperationCanceledException or TimeoutException or System.Net.WebSockets.WebSocketException or UnauthorizedAccessException)
-        { try { if (peer is { } host) await host.Send(new("assist-result", null, null, null, false, "persist-access", 0, 0, 0, recipient, null, 0, 0, "failed", null, null)); } catch { } }
+        { try { if (peer is { } host) await host.Send(new("assist-result", Action: "persist-access", To: recipient, Data: "failed")); } catch { } }
         finally { persistenceRequestBusy = false; persistenceEnabled = null; }
     }
 
@@ -272,12 +272,12 @@ public sealed partial class MainForm : Form
             // own tag, sends one packet, waits for the matching "browser-result", and always
             // removes the entry. With no peer left, a synthetic "declined"/"session-ended" packet
             // is returned.
-            if (peer is not { } host) return new Packet("transfer-response", null, null, null, false, "declined", 0, 0, 0, null, transferId, 0, 0, "session-ended", null, null);
+            if (peer is not { } host) return new Packet("transfer-response", Action: "declined", TransferId: transferId, Data: "session-ended");
             var reply = new TaskCompletionSource<Packet>(TaskCreationOptions.RunContinuationsAsynchronously);
             lock (browserReplies) browserReplies[transferId] = ("transfer", reply);
             try
             {
-                await host.Send(new("transfer-request", null, null, null, false, null, 0, 0, 0, recipient.Id, transferId, 0, 0, null, null, null));
+                await host.Send(new("transfer-request", To: recipient.Id, TransferId: transferId));
                 // The transfer request waits up to 70 seconds. Ending the session cancels it
                 // through the session token.
                 return await reply.Task.WaitAsync(TimeSpan.FromSeconds(70), session!.Token);
@@ -290,7 +290,7 @@ public sealed partial class MainForm : Form
             lock (browserReplies) browserReplies[transferId] = ("receiver-directory", reply);
             try
             {
-                await host.Send(new("receiver-directory", null, null, null, false, directory, 0, 0, 0, null, transferId, 0, 0, null, null, null));
+                await host.Send(new("receiver-directory", Action: directory, TransferId: transferId));
                 // Only an "ok" action counts as success; any other reply returns false. The
                 // directory reply waits up to 15 seconds.
                 return (await reply.Task.WaitAsync(TimeSpan.FromSeconds(15), session!.Token)).Action == "ok";
@@ -303,7 +303,7 @@ public sealed partial class MainForm : Form
             lock (browserReplies) browserReplies[transferId] = ("receiver", reply);
             try
             {
-                await host.Send(new("receiver-save", null, null, null, false, file, 0, 0, 0, null, transferId, 0, 0, null, null, null));
+                await host.Send(new("receiver-save", Action: file, TransferId: transferId));
                 // Same 15-second wait and "ok" rule for saving a received file.
                 return (await reply.Task.WaitAsync(TimeSpan.FromSeconds(15), session!.Token)).Action == "ok";
             }
@@ -332,23 +332,22 @@ public sealed partial class MainForm : Form
         {
             if (p.Type == "browser-list")
             {
-                var (id, transfer) = (p.Id, p.TransferId);
                 // Listing runs off the UI thread and is cancelled with the session.
                 var files = await Task.Run(() => ListFiles(p.Name), lifetime.Token);
-                await current.Send(new("browser-result", null, null, null, false, PanelTransfer, 0, 0, 0, id, transfer, 0, 0, null, null, null, false, null, files), lifetime.Token);
+                await current.Send(new("browser-result", Action: PanelTransfer, To: p.Id, TransferId: p.TransferId, Entries: files), lifetime.Token);
             }
             else if (p.Type == "browser-download" && !string.IsNullOrEmpty(p.Name))
             {
                 // Only one outgoing file send at a time; a second request gets an error result
                 // right away.
-                if (outgoing is not null) { await current.Send(new("browser-result", null, null, "Başka bir dosya gönderimi sürüyor.", false, "error", 0, 0, 0, p.Id, p.TransferId), lifetime.Token); return; }
+                if (outgoing is not null) { await current.Send(new("browser-result", Name: "Başka bir dosya gönderimi sürüyor.", Action: "error", To: p.Id, TransferId: p.TransferId), lifetime.Token); return; }
                 // The transfer id goes to SendFilePath only for panel transfers. On failure, the
                 // current transferStatus text is sent back as the error.
-                if (!await SendFilePath(p.Name, p.Id, null, p.Action == PanelTransfer ? p.TransferId : null)) await current.Send(new("browser-result", null, null, transferStatus.Text, false, "error", 0, 0, 0, p.Id, p.TransferId), lifetime.Token);
+                if (!await SendFilePath(p.Name, p.Id, null, p.Action == PanelTransfer ? p.TransferId : null)) await current.Send(new("browser-result", Name: transferStatus.Text, Action: "error", To: p.Id, TransferId: p.TransferId), lifetime.Token);
             }
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException or OperationCanceledException or System.Net.WebSockets.WebSocketException)
-        { try { await current.Send(new("browser-result", null, null, exception.Message, false, "error", 0, 0, 0, p.Id, p.TransferId), lifetime.Token); } catch { } }
+        { try { await current.Send(new("browser-result", Name: exception.Message, Action: "error", To: p.Id, TransferId: p.TransferId), lifetime.Token); } catch { } }
     }
 
     internal static RemoteFileEntry[] ListFiles(string? directory)

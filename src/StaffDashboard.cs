@@ -318,8 +318,8 @@ internal sealed class StaffDashboard : Form
     {
         SavedCustomer? customer = Selected(); if (customer == null) return;
         // The record's fields are sent back with only Favorite inverted; the remaining arguments
-        // are passed as null or false.
-        await api!.Save(customer.Id, new(customer.Name, customer.Group, customer.DeviceId, customer.Server, customer.Notes, !customer.Favorite, null, false, null, null));
+        // keep their defaults, null or false.
+        await api!.Save(customer.Id, new(customer.Name, customer.Group, customer.DeviceId, customer.Server, customer.Notes, !customer.Favorite));
         await RefreshCustomers();
     }
     private async Task Delete()
