@@ -816,7 +816,7 @@ static class LayoutCheck
         // Describing the session alone must send no clipboard-watch packet. Granting and then
         // revoking control must send exactly changes followed by off, in that order.
         viewer.SetDescription(new SessionDescription([], new ComputerDescription("Test", "Windows", "", 0, []),
-            false, false, Features: "clipboard-changes-v1"));
+            false, false, Features: SessionClipboard.Capability));
         if (sent.Any(packet => packet.Action == "clipboard-watch"))
             throw new IOException("View-only sessions must not watch the clipboard.");
         viewer.SetControl(true); viewer.SetControl(false);

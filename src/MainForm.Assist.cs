@@ -73,7 +73,7 @@ public sealed partial class MainForm : Form
         // Tags are separated by semicolons. The end-note and clipboard-changes tags appear only
         // when EndSessionNote.CanShow, the same check that gates clipboard requests in
         // HandleAssist.
-        var features="tasks-v1;recording-v1;sas-v1"+(EndSessionNote.CanShow ? ";end-note-v1;clipboard-changes-v1" : "");
+        var features="tasks-v1;recording-v1;sas-v1"+(EndSessionNote.CanShow ? ";" + EndSessionNote.Capability + ";" + SessionClipboard.Capability : "");
         return new(monitors.ToArray(), new(Environment.MachineName, RuntimeInformation.OSDescription, cpu, (long)memory.TotalPhysical, disks.ToArray()), persistent, restart, Program.ServiceAgent, ServiceAgentHost.IsAdmin, features, null, restartOnce);
     }
     private void SetupSessionFeatures(bool layoutCheck)
@@ -106,7 +106,7 @@ public sealed partial class MainForm : Form
                     // once as "clipboard" and is then marked true. A watcher stored as true gets
                     // each changed text as "clipboard-change".
                     if (changed)
-                    { if (text is { Length: > 0 and <= 7000 }) await incoming.Send(new("assist-result", Action: sent ? "clipboard-change" : "clipboard", Id:id, Data:text)); clipboardWatchers[id] = true; }
+                    { if (text is { Length: > 0 and <= SessionClipboard.MaximumTextLength }) await incoming.Send(new("assist-result", Action: sent ? "clipboard-change" : "clipboard", Id:id, Data:text)); clipboardWatchers[id] = true; }
                 }
                 // Each end note is claimed on this tick and sent only if a peer exists at that
                 // moment.
@@ -227,7 +227,7 @@ public sealed partial class MainForm : Form
                 {
                     // Only text of 1 to 7000 characters is written, and the new sequence number
                     // then becomes hostClipboardSequence.
-                    case "clipboard-set": if (p.Data is { Length: > 0 and <= 7000 }) { System.Windows.Forms.Clipboard.SetText(p.Data); hostClipboardSequence = SessionClipboard.GetClipboardSequenceNumber(); } break;
+                    case "clipboard-set": if (p.Data is { Length: > 0 and <= SessionClipboard.MaximumTextLength }) { System.Windows.Forms.Clipboard.SetText(p.Data); hostClipboardSequence = SessionClipboard.GetClipboardSequenceNumber(); } break;
                     case "clipboard-watch" or "clipboard-get":
                         if (p.Action == "clipboard-watch")
                         {
@@ -239,7 +239,7 @@ public sealed partial class MainForm : Form
                             if (p.Data == "changes") break;
                         }
                         string? text = SessionClipboard.ReadText();
-                        if (text is { Length: > 0 and <= 7000 }) await current.Send(new("assist-result", Action: "clipboard", Id: p.Id, Data: text));
+                        if (text is { Length: > 0 and <= SessionClipboard.MaximumTextLength }) await current.Send(new("assist-result", Action: "clipboard", Id: p.Id, Data: text));
                         break;
                 }
                 return;

@@ -15,10 +15,10 @@ public sealed partial class MainForm : Form
 
  async Task SendEndSessionNote(string note,bool confirm)
 {
-    var safe="Bağlantı sonu notu: "+note;
+    var text=EndSessionNote.Prefix+note;
     if(!confirm)
     {
-        await SendChat("host",safe);
+        await SendChat("host",text);
         return;
     }
     // Confirmed delivery needs a live session. Its token lets a closed session cancel the wait,
@@ -29,10 +29,10 @@ public sealed partial class MainForm : Form
     // The slot is filled before sending so that a receipt arriving at once still finds it. It
     // pairs the digest of the full prefixed text with the completion source, and the finally block
     // clears it after the wait ends.
-    endNoteReceipt=(EndSessionNote.Digest(safe),delivered);
+    endNoteReceipt=(EndSessionNote.Digest(text),delivered);
     try
     {
-        await SendChat("host",safe);
+        await SendChat("host",text);
         // Only the six-second timeout is turned into an IOException, whose message says the
         // connection stays open.
         await delivered.Task.WaitAsync(TimeSpan.FromSeconds(6),token);

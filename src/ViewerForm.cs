@@ -549,7 +549,7 @@ sealed class ViewerForm : Form, IMessageFilter
     /// <summary>
     /// Features is a semicolon-separated list, and this requires an exact "end-note-v1" entry.
     /// </summary>
-    internal bool ConfirmsEndSessionNote => description?.Features.Split(';').Contains("end-note-v1", StringComparer.Ordinal) == true;
+    internal bool ConfirmsEndSessionNote => description?.Features.Split(';').Contains(EndSessionNote.Capability, StringComparer.Ordinal) == true;
     internal bool PersistentAccess => description?.Persistent == true;
     internal string? DeviceIdentityKey => description?.DeviceKey;
 
@@ -665,7 +665,7 @@ sealed class ViewerForm : Form, IMessageFilter
     /// </summary>
     private void RefreshClipboardSync()
     {
-        if (description?.Features.Split(';').Contains("clipboard-changes-v1", StringComparer.Ordinal) != true) return;
+        if (description?.Features.Split(';').Contains(SessionClipboard.Capability, StringComparer.Ordinal) != true) return;
         clipboardMenu.Enabled = control;
         var wanted = control && clipboardMenu.Checked;
         // The slot is taken when it is free or this window is active. The previous holder is
@@ -724,8 +724,8 @@ sealed class ViewerForm : Form, IMessageFilter
             viewerClipboardSequence = before;
             // Only text of 1 to 7000 characters is sent. Larger text is reported only for forced
             // sends, and empty text is ignored.
-            if (text is { Length: > 0 and <= 7000 }) await Assist("clipboard-set", text);
-            else if (force && text?.Length > 7000) Chat.SetStatus("Ortak pano en fazla 7000 karakter aktarır.");
+            if (text is { Length: > 0 and <= SessionClipboard.MaximumTextLength }) await Assist("clipboard-set", text);
+            else if (force && text?.Length > SessionClipboard.MaximumTextLength) Chat.SetStatus("Ortak pano en fazla 7000 karakter aktarır.");
         }
         catch (System.Runtime.InteropServices.ExternalException) { if (force) Chat.SetStatus("Pano meşgul; yeniden deneyin."); }
         catch (Exception ex) when (ex is IOException or OperationCanceledException or ObjectDisposedException or System.Net.WebSockets.WebSocketException) { }
@@ -781,7 +781,7 @@ sealed class ViewerForm : Form, IMessageFilter
                 }
             }
         }
-        else if (control && (packet.Action == "clipboard" || (packet.Action == "clipboard-change" && outgoingClipboard.Enabled)) && packet.Data is { Length: > 0 and <= 7000 } text)
+        else if (control && (packet.Action == "clipboard" || (packet.Action == "clipboard-change" && outgoingClipboard.Enabled)) && packet.Data is { Length: > 0 and <= SessionClipboard.MaximumTextLength } text)
         {
             // Records the new sequence right after writing, so the polling timer does not send the
             // same text back.
