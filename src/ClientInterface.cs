@@ -59,10 +59,10 @@ sealed class BackgroundInstance : NativeWindow, IDisposable
         // The key joins domain user, session id and the server URL with any trailing slash removed
         // and lowercased, so the same server written with different case or a trailing slash maps
         // to one instance; an invalid URL makes the Uri constructor throw.
-        string owner = Environment.UserDomainName + "\\" + Environment.UserName + ":" + Process.GetCurrentProcess().SessionId + ":" + new Uri(server).AbsoluteUri.TrimEnd('/').ToLowerInvariant();
+        string key = Environment.UserDomainName + "\\" + Environment.UserName + ":" + Process.GetCurrentProcess().SessionId + ":" + new Uri(server).AbsoluteUri.TrimEnd('/').ToLowerInvariant();
         // Hex of the SHA-256 digest cut to 24 characters (12 bytes) gives a fixed-length name that
         // is used as window title, message name and mutex name.
-        caption = "HehSuper.UI." + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(owner))).Substring(0,24);
+        caption = "HehSuper.UI." + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key))).Substring(0,24);
         message = RegisterWindowMessage(caption + ".Show");
         if (message == 0) throw new Win32Exception();
         // Initially owned, so when created is false another process already holds the mutex and
@@ -356,14 +356,14 @@ sealed class CornerChatWindow : Form
         if(IsDisposed)return;
         // Before the anchor was ever seen, uses the monitor under the cursor; otherwise
         // re-resolves the remembered screen to read its current working area.
-        var good=(screen==null ? Screen.FromPoint(Cursor.Position) : Screen.FromRectangle(screen.Bounds)).WorkingArea;
+        var area=(screen==null ? Screen.FromPoint(Cursor.Position) : Screen.FromRectangle(screen.Bounds)).WorkingArea;
         var logical=chat.Expanded ? new Size(360,350) : new Size(110,34);
         int margin=this.LogicalToDeviceUnits(12);
-        int width=Math.Min(this.LogicalToDeviceUnits(logical.Width),Math.Max(1,good.Width-margin*2));
-        int height=Math.Min(this.LogicalToDeviceUnits(logical.Height),Math.Max(1,good.Height-margin*2));
+        int width=Math.Min(this.LogicalToDeviceUnits(logical.Width),Math.Max(1,area.Width-margin*2));
+        int height=Math.Min(this.LogicalToDeviceUnits(logical.Height),Math.Max(1,area.Height-margin*2));
         // Anchored bottom-right with a margin, clamped into the working area; at scale 1.5 on a
         // 1920x1040 area, expanded gives 540x525 at x=1920-18-540=1362, y=1040-18-525=497.
-        Bounds=new Rectangle(Math.Max(good.Left,good.Right-margin-width),Math.Max(good.Top,good.Bottom-margin-height),width,height);
+        Bounds=new Rectangle(Math.Max(area.Left,area.Right-margin-width),Math.Max(area.Top,area.Bottom-margin-height),width,height);
     }
     protected override bool ShowWithoutActivation=>true;
     protected override void OnFormClosing(FormClosingEventArgs e)

@@ -16,10 +16,9 @@ internal static class ConnectionPreferences
   // Only IO and access errors turn into null; other exceptions propagate to the caller.
   try
   {
-   string approved=FilePath,legacy=FilePath;
    // A missing file yields null, meaning no address is stored.
-   string source=File.Exists(approved)?approved:legacy;if(!File.Exists(source))return null;
-   string address=File.ReadAllText(source).Trim();
+   if(!File.Exists(FilePath))return null;
+   string address=File.ReadAllText(FilePath).Trim();
    // The comparison ignores case and a trailing slash, so this address is answered with
    // DefaultServer whether or not it ends in a slash.
    if(string.Equals(address.TrimEnd('/'),"wss://203.0.113.10:4877/ws",StringComparison.OrdinalIgnoreCase))return DefaultServer;

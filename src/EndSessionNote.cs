@@ -28,18 +28,18 @@ sealed class EndSessionNote:Form{
     /// Receipts for notes this host has shown, as the sender's id and the Digest of the whole
     /// prefixed chat text that the sender waits for. They are sent on the next clipboard tick.
     /// </summary>
-    static readonly List<(string id,string text)> pending=[];
+    static readonly List<(string id,string digest)> pending=[];
     internal static void Confirm(string id,string text){lock(pending)pending.Add((id,Digest(text)));}
-    internal static (string id,string text)[] ClaimPending(){lock(pending){var claimed=pending.ToArray();pending.Clear();return claimed;}}
+    internal static (string id,string digest)[] ClaimPending(){lock(pending){var claimed=pending.ToArray();pending.Clear();return claimed;}}
     internal EndSessionNote(string sender,string note){
         Text="Heh Süper · Destek personelinden not";Icon=Brand.CreateIcon();StartPosition=FormStartPosition.CenterScreen;
         ClientSize=new(440,220);MinimumSize=new(360,180);TopMost=true;MaximizeBox=false;Font=new("Segoe UI",10);
         var message=new TextBox{Name="EndNoteText",Multiline=true,ReadOnly=true,Dock=DockStyle.Fill,ScrollBars=ScrollBars.Vertical,Text=note,BackColor=Color.White};
         var close=new Button{Text="Kapat",Dock=DockStyle.Right,Width=82};close.Click+=(_,_)=>Close();
-        var ok=new Panel{Dock=DockStyle.Bottom,Height=40,Padding=new(0,6,0,0)};ok.Controls.Add(close);
+        var buttonBar=new Panel{Dock=DockStyle.Bottom,Height=40,Padding=new(0,6,0,0)};buttonBar.Controls.Add(close);
         // Docking runs in reverse add order, so the top label and bottom panel claim their edges
         // before the text box fills the rest.
-        Padding=new(12);Controls.Add(message);Controls.Add(ok);Controls.Add(new Label{Text=sender,Dock=DockStyle.Top,Height=27,AutoEllipsis=true});CancelButton=close;
+        Padding=new(12);Controls.Add(message);Controls.Add(buttonBar);Controls.Add(new Label{Text=sender,Dock=DockStyle.Top,Height=27,AutoEllipsis=true});CancelButton=close;
     }
     protected override bool ShowWithoutActivation=>true;
 }

@@ -90,8 +90,8 @@ public sealed class IncomingFile : IDisposable {
         return new(state.Destination, size, sha256, partialPath, statePath, ct);
     }
     readonly IncrementalHash hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-    private IncomingFile(string destination, long size, string sha256, string partial, string state, CancellationToken ct) {
-        this.destination = destination; expectedSize = size; expectedHash = sha256; temporary = partial; statePath = state;
+    private IncomingFile(string destination, long size, string sha256, string partialPath, string statePath, CancellationToken ct) {
+        this.destination = destination; expectedSize = size; expectedHash = sha256; temporary = partialPath; this.statePath = statePath;
         stream = new(temporary, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None, 65536, true);
         try {
             // A part file longer than the declared size cannot be a valid prefix, so it is emptied

@@ -182,7 +182,7 @@ static class InviteImageSource{
                 // Read the requested native format first and fall back to .NET only when COM access is absent.
                 if(data is System.Runtime.InteropServices.ComTypes.IDataObject native){
                     // lindex -1 asks for the whole data rather than one item.
-                    var nativeFormat=FileFormat(format,-1);
+                    var nativeFormat=FormatEtc(format,-1);
                     // If QueryGetData does not return S_OK (0), the loop tries the next format.
                     if(native.QueryGetData(ref nativeFormat)==0)return ReadNativeData(native,ref nativeFormat);
                 } else if(data.GetData(format,false) is byte[] nativeBytes) return Validate(nativeBytes);
@@ -195,7 +195,7 @@ static class InviteImageSource{
         }
         if(CanReadVirtualFile(data)){
             // Index 0 selects the first file's contents.
-            var format=FileFormat("FileContents",0);return ReadNativeData((System.Runtime.InteropServices.ComTypes.IDataObject)data,ref format);
+            var format=FormatEtc("FileContents",0);return ReadNativeData((System.Runtime.InteropServices.ComTypes.IDataObject)data,ref format);
         }
         // HTML is scanned only below 41,943,040 characters with a 400 ms regex timeout, and only
         // the first data URI is decoded.
@@ -232,10 +232,10 @@ static class InviteImageSource{
     /// <summary>
     /// Uses the registered clipboard format id and accepts either an HGLOBAL or an IStream medium.
     /// </summary>
-    static FORMATETC FileFormat(string format,int index)=>new(){cfFormat=(short)DataFormats.GetFormat(format).Id,dwAspect=DVASPECT.DVASPECT_CONTENT,lindex=index,tymed=TYMED.TYMED_HGLOBAL|TYMED.TYMED_ISTREAM};
+    static FORMATETC FormatEtc(string format,int index)=>new(){cfFormat=(short)DataFormats.GetFormat(format).Id,dwAspect=DVASPECT.DVASPECT_CONTENT,lindex=index,tymed=TYMED.TYMED_HGLOBAL|TYMED.TYMED_ISTREAM};
     static bool CanReadVirtualFile(IDataObject data){
         if(data is not System.Runtime.InteropServices.ComTypes.IDataObject native)return false;
-        var format=FileFormat("FileContents",0);
+        var format=FormatEtc("FileContents",0);
         return native.QueryGetData(ref format)==0;
     }
     static byte[] ReadNativeData(System.Runtime.InteropServices.ComTypes.IDataObject data,ref FORMATETC format){

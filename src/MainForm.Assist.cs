@@ -110,7 +110,7 @@ public sealed partial class MainForm : Form
                 }
                 // Each end note is claimed on this tick and sent only if a peer exists at that
                 // moment.
-                foreach (var item in EndSessionNote.ClaimPending()) { var incoming = peer; if (incoming is not null) await incoming.Send(new("assist-result", Action: "end-note", Id: item.id, Data: item.text)); }
+                foreach (var item in EndSessionNote.ClaimPending()) { var incoming = peer; if (incoming is not null) await incoming.Send(new("assist-result", Action: "end-note", Id: item.id, Data: item.digest)); }
             }
             catch (Exception ex) when (ex is IOException or OperationCanceledException or WebSocketException) { }
         };

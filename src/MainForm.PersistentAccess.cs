@@ -22,7 +22,7 @@ public sealed partial class MainForm : Form
     /// In support-only mode the panel and status label are never added and enabling is disabled,
     /// but all handlers are still wired. layoutCheck skips restoring the saved identity.
     /// </summary>
-    private void SetupPersistentAccess(FlowLayoutPanel root, bool supportOnly, bool agent, bool layoutCheck)
+    private void SetupPersistentAccess(FlowLayoutPanel options, bool supportOnly, bool agent, bool layoutCheck)
     {
         var panel = new FlowLayoutPanel { AutoSize = true, MaximumSize = new(460, 0), Margin = new(0, 8, 0, 0) };
         panel.Controls.Add(enableAccess);
@@ -62,7 +62,7 @@ public sealed partial class MainForm : Form
             catch (Exception ex) { MessageBox.Show(AccessDialogOwner, ex.Message); }
         };
         accessStatus.MaximumSize = new(450, 0);
-        if (!supportOnly) { root.Controls.Add(panel); root.Controls.Add(accessStatus); }
+        if (!supportOnly) { options.Controls.Add(panel); options.Controls.Add(accessStatus); }
         enableAccess.Enabled = !supportOnly;
         enableAccess.Click += async (_, _) => await EnablePersistent();
         revokeAccess.Click += async (_, _) => await RevokePersistent();

@@ -92,10 +92,10 @@ internal sealed class ScreenEncoder
         {
             // The absolute stride allows for bottom-up bitmaps, and checked arithmetic throws on
             // overflow instead of wrapping.
-            var rowBytes = checked(Math.Abs(bits.Stride) * image.Height);
-            if (pixels.Length != rowBytes)
-                pixels = new byte[rowBytes];
-            Marshal.Copy(bits.Scan0, pixels, 0, rowBytes);
+            var byteCount = checked(Math.Abs(bits.Stride) * image.Height);
+            if (pixels.Length != byteCount)
+                pixels = new byte[byteCount];
+            Marshal.Copy(bits.Scan0, pixels, 0, byteCount);
         }
         finally { image.UnlockBits(bits); }
         var hash = SHA256.HashData(pixels);

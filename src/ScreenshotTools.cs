@@ -133,7 +133,7 @@ internal sealed class ScreenshotCanvas : Control
         // The selection is scaled by hand rather than with a transform, so the dashed pen stays 2
         // screen pixels wide at any zoom.
         if (Tool == ScreenshotTool.Select) { var r = ScreenshotDocument.Bounds(origin, current); var sx = area.Width / (float)Document.Image.Width; var sy = area.Height / (float)Document.Image.Height; using var pen = new Pen(Color.White, 2) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dash }; e.Graphics.DrawRectangle(pen, area.X + r.X * sx, area.Y + r.Y * sy, r.Width * sx, r.Height * sy); }
-        else { var state2 = e.Graphics.Save(); e.Graphics.TranslateTransform(area.X, area.Y); e.Graphics.ScaleTransform(area.Width / (float)Document.Image.Width, area.Height / (float)Document.Image.Height); ScreenshotDocument.Draw(e.Graphics, new ScreenshotMark(Tool, origin, current, MarkColor, MarkWidth, "", 20)); e.Graphics.Restore(state2); }
+        else { var previewState = e.Graphics.Save(); e.Graphics.TranslateTransform(area.X, area.Y); e.Graphics.ScaleTransform(area.Width / (float)Document.Image.Width, area.Height / (float)Document.Image.Height); ScreenshotDocument.Draw(e.Graphics, new ScreenshotMark(Tool, origin, current, MarkColor, MarkWidth, "", 20)); e.Graphics.Restore(previewState); }
     }
     protected override void OnMouseDown(MouseEventArgs e)
     {

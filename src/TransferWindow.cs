@@ -45,7 +45,7 @@ internal sealed class TransferWindow : Form
         split.Panel1.Controls.Add(Pane(0, "Bu bilgisayar", p => Task.Run(() => MainForm.ListFiles(p)), send, "Seçilenleri gönder"));
         // An error reply becomes an exception carrying the reply's Name, which the pane's Load
         // then shows in the status label.
-        split.Panel2.Controls.Add(Pane(1, "Karşı bilgisayar", async p => { var b = await remote(p); if (b.Action == "error") throw new IOException(b.Name); return b.Entries ?? Array.Empty<RemoteFileEntry>(); }, receive, "Seçilenleri al"));
+        split.Panel2.Controls.Add(Pane(1, "Karşı bilgisayar", async p => { var reply = await remote(p); if (reply.Action == "error") throw new IOException(reply.Name); return reply.Entries ?? Array.Empty<RemoteFileEntry>(); }, receive, "Seçilenleri al"));
         Controls.Add(pending); Controls.Add(retry);
         async Task Run(TransferQueue.Item[] batch)
         {
@@ -110,8 +110,8 @@ internal sealed class TransferWindow : Form
             Button up = new() { Text = "Üst klasör", AutoSize = true }, drives = new() { Text = "Sürücüler", AutoSize = true };
             var nav = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 38 };
             nav.Controls.AddRange([up, drives]);
-            var action1 = new Button { Dock = DockStyle.Bottom, Height = 36, Text = action };
-            panel.Controls.Add(files); panel.Controls.Add(action1); panel.Controls.Add(nav); panel.Controls.Add(header);
+            var actionButton = new Button { Dock = DockStyle.Bottom, Height = 36, Text = action };
+            panel.Controls.Add(files); panel.Controls.Add(actionButton); panel.Controls.Add(nav); panel.Controls.Add(header);
             string current = "";
             int generation = 0;
             // Null while this pane is loading or when a multi-selection contains a folder; one
@@ -135,7 +135,7 @@ internal sealed class TransferWindow : Form
             // list; C:\Users\a goes to C:\Users.
             up.Click += async (_, _) => await Load(string.IsNullOrEmpty(current) ? "" : Directory.GetParent(current)?.FullName ?? "");
             files.DoubleClick += async (_, _) => { if (files.SelectedItems.Count == 1 && files.SelectedItems[0].Tag is RemoteFileEntry e && e.Directory) await Load(e.Path); };
-            action1.Click += async (_, _) =>
+            actionButton.Click += async (_, _) =>
             {
                 var selected = files.SelectedItems.Cast<ListViewItem>().Select(x => (RemoteFileEntry)x.Tag!).Where(x => !x.Directory).ToArray();
                 if (selected.Length == 0 || queue.Busy) return;

@@ -323,10 +323,10 @@ public static class UpdateUi
     /// Runs sc.exe from the system directory with the given verb and the fixed service name, waits
     /// up to 20 s and does not check the exit code.
     /// </summary>
-    private static void RunSc(string args)
+    private static void RunSc(string verb)
     {
         System.Diagnostics.ProcessStartInfo info = new(Path.Combine(Environment.SystemDirectory, "sc.exe")) { UseShellExecute = false, CreateNoWindow = true };
-        info.ArgumentList.Add(args); info.ArgumentList.Add("HehSuperAgent");
+        info.ArgumentList.Add(verb); info.ArgumentList.Add("HehSuperAgent");
         using System.Diagnostics.Process p = System.Diagnostics.Process.Start(info)!; p.WaitForExit(20000);
     }
 }
