@@ -3,8 +3,6 @@
  * sign-up input, a member profile with separate edit and password forms, and companies. They hold
  * data only, and the trailing admin-view fields default to null.
  */
-using System;
-
 namespace JaldaRio;
 
 /// <summary>Yönetim için kullanıcı görünümü.</summary>

@@ -6,20 +6,11 @@
  * supplied by its owner. The corner window follows an anchor form's screen, shows or hides with
  * its active flag and the anchor's state, and resizes whenever the dock expands or collapses.
  */
-using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Drawing;
-using System.IO.Pipes;
-using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Windows.Forms;
 
 [assembly: System.Reflection.AssemblyVersion("0.23.24.0")]
 

@@ -5,11 +5,6 @@
 namespace JaldaRio;
 
 using System.Security.Cryptography;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.ComTypes;
-using System.Text;
 
 sealed class EndSessionNote:Form{
     internal const string Prefix="Bağlantı sonu notu: ";

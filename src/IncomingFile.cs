@@ -6,16 +6,9 @@
  * Callers then Append chunks in order, may call SelectDestination in the same folder, and finish
  * with Commit, Interrupt or Dispose.
  */
-using System.Collections.Concurrent;
-using System.Net.Http.Json;
-using System.Net.WebSockets;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
-using Microsoft.Win32;
-using WinDrawing = System.Drawing.Rectangle;
 
 namespace JaldaRio;
 

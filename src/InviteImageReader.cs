@@ -14,21 +14,10 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
-using System.IO.Pipes;
-using System.Linq.Expressions;
-using System.Net.Http.Json;
-using System.Net.NetworkInformation;
-using System.Net.WebSockets;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text;
-using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Threading.Channels;
-using Microsoft.Win32;
 using IDataObject=System.Windows.Forms.IDataObject;
 
 sealed class FileCollisionDialog:Form{

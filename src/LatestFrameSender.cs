@@ -3,19 +3,9 @@
  * each to be acknowledged or time out before sending the next. Also defines the records used for
  * staff sign-in, login validity and user administration.
  */
-using System.Buffers;
-using System.Buffers.Binary;
-using System.IO.Compression;
-using System.IO.Pipes;
 using System.Net.WebSockets;
-using System.Security.Principal;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Threading.Channels;
-using Microsoft.Win32;
 using WinMedya;
-using Win = System.Windows.Forms;
 
 namespace JaldaRio;
 

@@ -8,15 +8,11 @@
  * their state is read, and several PNG renders are saved beside the results.
  */
 using System.Diagnostics;
-using System.Drawing;
 using System.Drawing.Imaging;
-using System.IO.Pipes;
 using System.Net.Security;
-using System.Net.WebSockets;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
 
 namespace JaldaRio;
 

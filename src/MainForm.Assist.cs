@@ -8,20 +8,12 @@
  * restartRequestPending admits one restart request at a time.
  */
 using System.Diagnostics;
-using System.IO.Compression;
 using System.Net;
 using System.Net.NetworkInformation;
-using System.Net.Security;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Runtime.InteropServices;
-using System.Drawing.Drawing2D;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Threading.Channels;
-using System.Threading;
-using System.Windows.Forms;
-using System.Media;
 
 namespace JaldaRio;
 

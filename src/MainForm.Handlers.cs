@@ -7,12 +7,8 @@
  * closing to a single session, and ViewerCloseScope turns a user's close of the viewer into a
  * confirmation with an optional note.
  */
-using System;
-using System.Drawing;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
-using System.Threading.Tasks;
-using System.Windows.Forms;
 
 namespace JaldaRio;
 

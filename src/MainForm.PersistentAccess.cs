@@ -8,7 +8,6 @@
  * waiter in browserReplies keyed by transfer id; HandleBrowser completes it on "browser-result",
  * and CleanupBrowser cancels whatever is left.
  */
-using System.IO;
 using System.ComponentModel;
 using System.Security.Cryptography;
 using System.Text.Json;

@@ -8,15 +8,7 @@
  * SignOut, and loginRevision lets a slow restore notice that the user acted in the meantime.
  * Saving customers and notes and opening history first re-read the customer list from the server.
  */
-using System.Drawing.Imaging;
-using System.IO.Pipes;
-using System.Net.Http.Json;
-using System.Net.Security;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text.Json;
-using System.Windows.Forms;
 
 namespace JaldaRio;
 

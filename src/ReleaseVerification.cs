@@ -6,10 +6,7 @@
  * resource. VerifyFile compares the file's length and SHA-256 with the manifest, so it only means
  * something after Verify has accepted that manifest.
  */
-using System.Net.Http.Json;
-using System.Reflection;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 
 namespace JaldaRio;

@@ -5,7 +5,6 @@
  * the last frame it sent. The revision counter, the last hash and lastSent are shared between
  * calls: Refresh bumps the revision to force the next frame out.
  */
-using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;

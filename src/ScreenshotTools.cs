@@ -6,7 +6,6 @@
  * stack, so Undo first removes marks one at a time and then reverses crops. A separate helper
  * accepts a server certificate only when TLS reported no policy errors.
  */
-using System.Drawing;
 using System.Security.Cryptography.X509Certificates;
 
 namespace JaldaRio;

@@ -6,29 +6,8 @@
  * appends the idx1 index and then patches the saved header fields, so a file is only complete once
  * it has been disposed.
  */
-using System;
-using System.Collections.Generic;
-using System.Collections.Concurrent;
-using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
-using System.IO.Pipes;
-using System.Net.WebSockets;
-using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
-using System.Security.AccessControl;
 using System.Text;
-using System.Text.Json;
-using System.Text.RegularExpressions;
-using System.Windows.Forms;
-using System.IO;
-using WinFormsClipboard = System.Windows.Forms.Clipboard;
-using WinFormsButton   = System.Windows.Forms.Button;
-using WinFormsComboBox = System.Windows.Forms.ComboBox;
-using WinFormsKeys     = System.Windows.Forms.Keys;
-using WinFormsPanel    = System.Windows.Forms.Panel;
 
 namespace JaldaRio;
 

@@ -5,22 +5,8 @@
  * every later request. All calls go through Request, which turns failed responses into
  * InvalidDataException with the server's error text where one is given.
  */
-using System;
-using System.Drawing.Drawing2D;
-using System.IO;
-using System.Net.Http;
-using System.Net.WebSockets;
 using System.Net.Http.Json;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
-using System.Threading.Tasks;
-using System.Windows.Forms;
-using WinFormsClipboard = System.Windows.Forms.Clipboard;
-using WinFormsButton   = System.Windows.Forms.Button;
-using WinFormsComboBox = System.Windows.Forms.ComboBox;
-using WinFormsKeys     = System.Windows.Forms.Keys;
 
 namespace JaldaRio;
 

@@ -9,7 +9,6 @@
  */
 using System.Diagnostics;
 using System.Text.Json;
-using System.Windows.Forms;
 
 namespace JaldaRio;
 

@@ -6,7 +6,6 @@
  * submits and stops the dialog from closing while a request is in flight. Remember exposes the
  * check box state to the caller.
  */
-using System.Net.Http;
 using System.Text.Json;
 
 namespace JaldaRio;

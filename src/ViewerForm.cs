@@ -10,9 +10,7 @@
  * thread, and each is stopped or disposed in a FormClosed handler.
  */
 using System.Diagnostics;
-using System.IO;
 using System.Text.Json;
-using System.Windows.Forms;
 using WinFormsMessage = System.Windows.Forms.Message;
 
 namespace JaldaRio;

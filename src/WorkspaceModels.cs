@@ -2,8 +2,6 @@
  * Declares immutable positional records with value equality for a first account, a device's
  * presence, a saved customer and a customer edit; a saved customer can nest a device presence.
  */
-using System;
-
 namespace JaldaRio;
 
 public sealed record InitialAccount(string UserName, string CompanyName, string Password);
