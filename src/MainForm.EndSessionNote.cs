@@ -71,7 +71,7 @@ internal static class ConnectionCheck
             using Peer peer=new(socket);
             await peer.Send(new("host"),timeout.Token);
             var received=await peer.Read(timeout.Token);if(received is null)throw new IOException("Registration missing.");
-            var message=Peer.Parse(received.Value.Item1);
+            var message=Peer.Parse(received.Value.Payload);
             // A null Password already fails the length test, so All only sees a non-null value.
             // For example, a 9-character Id with PIN 0427 passes.
             if(message.Type!="registered"||message.Id?.Length!=9||message.Password?.Length!=4||!message.Password.All(char.IsAsciiDigit))throw new IOException("Invalid ID/PIN registration.");

@@ -11,7 +11,6 @@
  */
 using System.Diagnostics;
 using System.Text.Json;
-using WinFormsMessage = System.Windows.Forms.Message;
 
 namespace JaldaRio;
 
@@ -285,8 +284,8 @@ sealed class ViewerForm : Form, IMessageFilter
         picture.MouseWheel += async (_, e) => { if (control && annotationTool == "control") await send(new Packet("input", Action: "wheel", Button: e.Delta)); };
         // On losing activation or focus, a release packet is sent so the remote side does not keep
         // keys or buttons held from this viewer.
-        Deactivate += async (_, _) => { pendingMove = null; if (control) await send((new Packet("input", Action: "release"))); };
-        picture.LostFocus += async (_, _) => { pendingMove = null; if (control) await send((new Packet("input", Action: "release"))); };
+        Deactivate += async (_, _) => { pendingMove = null; if (control) await send(new Packet("input", Action: "release")); };
+        picture.LostFocus += async (_, _) => { pendingMove = null; if (control) await send(new Packet("input", Action: "release")); };
         // Stops move forwarding, unregisters the message filter and disposes the last shown frame,
         // which no other code owns at that point.
         FormClosed += (_, _) =>
@@ -318,7 +317,7 @@ sealed class ViewerForm : Form, IMessageFilter
     /// <summary>
     /// Returning true consumes the message, so forwarded keys never reach local controls.
     /// </summary>
-    public bool PreFilterMessage(ref WinFormsMessage m)
+    public bool PreFilterMessage(ref Message m)
     {
         // Forwards key only when this form is active, control is granted, the control tool is
         // selected and the picture has focus. 0x100/0x104 are treated as key-down and 0x101/0x105
@@ -326,14 +325,13 @@ sealed class ViewerForm : Form, IMessageFilter
         var forward = Enabled && Form.ActiveForm == this && control && annotationTool == "control" && picture.ContainsFocus && m.Msg is 0x100 or 0x101 or 0x104 or 0x105;
         if (forward)
         {
-            // Key code 86 pressed with Control and without Alt counts as paste while clipboard
-            // sync is on, so the local clipboard is pushed before the key is forwarded.
-            var paste = outgoingClipboard.Enabled && m.Msg == 0x100 && (int)m.WParam == 86 && (ModifierKeys & (Keys.Control | Keys.Alt)) == Keys.Control;
-            var previous = pendingKeys;
+            // V pressed with Control and without Alt counts as paste while clipboard sync is on,
+            // so the local clipboard is pushed before the key is forwarded.
+            var paste = outgoingClipboard.Enabled && m.Msg == 0x100 && (int)m.WParam == (int)Keys.V && (ModifierKeys & (Keys.Control | Keys.Alt)) == Keys.Control;
             var down = m.Msg is 0x100 or 0x104;
             // The low byte of WParam is sent as the key code, and the new task is chained after
             // the previous key's task.
-            pendingKeys = ForwardKey(previous, new Packet("input", Action: down ? "keyDown" : "keyUp", Button: (int)m.WParam & 0xff), paste);
+            pendingKeys = ForwardKey(pendingKeys, new Packet("input", Action: down ? "keyDown" : "keyUp", Button: (int)m.WParam & 0xff), paste);
             return true;
         }
         return false;

@@ -16,29 +16,29 @@ internal static class WebPilotLayoutCheck
         Directory.CreateDirectory(dir);
         try
         {
-            using ViewerForm f = new(false, _ => Task.CompletedTask, () => Task.CompletedTask, "123456789", browserHost: true, webPilotV2: true);
+            using ViewerForm viewer = new(false, _ => Task.CompletedTask, () => Task.CompletedTask, "123456789", browserHost: true, webPilotV2: true);
             using Bitmap bitmap = new(960, 540);
-            using (Graphics g = Graphics.FromImage(bitmap)) { g.Clear(Color.FromArgb(238, 248, 243)); using Font p = new("Segoe UI", 24, FontStyle.Bold); g.DrawString("WebPilot test görüntüsü", p, Brushes.DarkGreen, 60, 150); using Font b = new("Segoe UI", 14); g.DrawString("Canlı müşteri bağlantısı değildir.\nJPEG çözme ve masaüstü görüntüleme testi.", b, Brushes.Black, 60, 225); }
+            using (Graphics g = Graphics.FromImage(bitmap)) { g.Clear(Color.FromArgb(238, 248, 243)); using Font heading = new("Segoe UI", 24, FontStyle.Bold); g.DrawString("WebPilot test görüntüsü", heading, Brushes.DarkGreen, 60, 150); using Font body = new("Segoe UI", 14); g.DrawString("Canlı müşteri bağlantısı değildir.\nJPEG çözme ve masaüstü görüntüleme testi.", body, Brushes.Black, 60, 225); }
             using MemoryStream ms = new(); bitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
             // The frame goes through a real JPEG encode and DecodeFrame. The chat is toggled, then
             // layout and DoEvents run, so its bounds are settled before they are read.
-            f.SetFrame(ViewerForm.DecodeFrame(ms.ToArray()), (int)ms.Length); f.Show(); f.Chat.Toggle(); f.PerformLayout(); Application.DoEvents();
-            if (!f.Chat.Visible || !f.ClientRectangle.Contains(f.Chat.Bounds)) throw new Exception("Chat not visible or outside viewer");
+            viewer.SetFrame(ViewerForm.DecodeFrame(ms.ToArray()), (int)ms.Length); viewer.Show(); viewer.Chat.Toggle(); viewer.PerformLayout(); Application.DoEvents();
+            if (!viewer.Chat.Visible || !viewer.ClientRectangle.Contains(viewer.Chat.Bounds)) throw new Exception("Chat not visible or outside viewer");
             // Single throws unless exactly one "Dosyalar" drop-down exists across all tool strips.
-            var files = f.Controls.OfType<ToolStrip>().ToArray().SelectMany(x => x.Items.OfType<ToolStripDropDownButton>()).Single(x => x.Text == "Dosyalar").DropDownItems.Cast<ToolStripItem>();
+            var files = viewer.Controls.OfType<ToolStrip>().SelectMany(x => x.Items.OfType<ToolStripDropDownButton>()).Single(x => x.Text == "Dosyalar").DropDownItems.Cast<ToolStripItem>();
             if (!files.Any(x => x.Text == "Dosya gönder" && x.Enabled)) throw new Exception("WebPilot file sender unavailable");
             // Passes when "Dosya al" is absent or disabled.
             if (files.Any(x => x.Text == "Dosya al" && x.Enabled)) throw new Exception("Browser file system must not be browsable");
-            if (!f.Text.Contains("WebPilot")) throw new Exception("Browser label missing");
-            using Bitmap image = new(f.Width, f.Height); f.DrawToBitmap(image, new Rectangle(Point.Empty, image.Size)); image.Save(Path.Combine(dir, "WebPilot-Masaustu-Test.png"));
+            if (!viewer.Text.Contains("WebPilot")) throw new Exception("Browser label missing");
+            using Bitmap image = new(viewer.Width, viewer.Height); viewer.DrawToBitmap(image, new Rectangle(Point.Empty, image.Size)); image.Save(Path.Combine(dir, "WebPilot-Masaustu-Test.png"));
             // Control is reset to false before closing.
-            f.SetControl(true); if (!f.Text.Contains("sizde")) throw new Exception("Control label not updated"); f.SetControl(false); f.Close();
-            using WebPilotHelperForm h = new("wss://remote-support.example:4877/ws"); h.Show(); Application.DoEvents();
+            viewer.SetControl(true); if (!viewer.Text.Contains("sizde")) throw new Exception("Control label not updated"); viewer.SetControl(false); viewer.Close();
+            using WebPilotHelperForm helperForm = new("wss://remote-support.example:4877/ws"); helperForm.Show(); Application.DoEvents();
             // Single throws unless there is exactly one FlowLayoutPanel holding exactly one
             // CheckBox.
-            var consent = h.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<CheckBox>().Single();
+            var consent = helperForm.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<CheckBox>().Single();
             if (consent.Checked) throw new Exception("Helper consent must default off");
-            using Bitmap helper = new(h.Width, h.Height); h.DrawToBitmap(helper, new Rectangle(Point.Empty, helper.Size)); helper.Save(Path.Combine(dir, "WebPilot-Yardimci-Test.png")); h.Close();
+            using Bitmap helper = new(helperForm.Width, helperForm.Height); helperForm.DrawToBitmap(helper, new Rectangle(Point.Empty, helper.Size)); helper.Save(Path.Combine(dir, "WebPilot-Yardimci-Test.png")); helperForm.Close();
             using SupportWorkspace workspace = new();
             using MainForm first = new(true, false); using MainForm second = new(true, false);
             workspace.Add(first, "123456789"); workspace.Add(second, "987654321"); workspace.Show(); Application.DoEvents();
