@@ -12,7 +12,7 @@ namespace JaldaRio.Tests;
 [CollectionDefinition(nameof(StaffTests), DisableParallelization = true)]
 public class StaffCollection;
 
-/// <summary>The staff jobs through the program's own API client, forms and Program joins.</summary>
+/// <summary>Staff sign-in, profile, dashboard, history, reports and licences through the program's own client and forms.</summary>
 [Collection(nameof(StaffTests))]
 public class StaffTests(StubServer server) : IClassFixture<StubServer>
 {

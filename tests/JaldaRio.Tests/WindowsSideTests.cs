@@ -5,7 +5,7 @@ using Xunit;
 namespace JaldaRio.Tests;
 
 /// <summary>
-/// The Windows-side jobs as far as they run here: the device identity kept per server, persistent
+/// The Windows-side features as far as they run here: the device identity kept per server, persistent
 /// access and its startup entry, restart tickets, the service install checks and invite parsing.
 /// </summary>
 public class WindowsSideTests(StubServer server) : IClassFixture<StubServer>
